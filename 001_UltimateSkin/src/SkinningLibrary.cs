@@ -306,6 +306,10 @@ namespace UltimateSkin
             job.Run();
         }
 
+        /// <summary>
+        /// Same as CalculateSkinDQSCPUJobDirect, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinDQSCPUJobsDirect
         (
             NativeArray<Vector3> skinnedMeshVerticesNA,
@@ -326,8 +330,75 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            if( skinNormals && meshHasNormals )
+            {
+                if( skinTangents && meshHasTangents )
+                {
+                    DualQuaternionSkinningPositionNormalTangentJob job =
+                    new DualQuaternionSkinningPositionNormalTangentJob
+                    {
+                        outPositions = skinnedMeshVerticesNA,
+                        outNormals = skinnedMeshNormalsNA,
+                        outTangents = skinnedMeshTangentsNA,
+
+                        boneChangeDQs = boneChangeDQsNA,
+                        bonesPerVertex = bonesPerVertex,
+                        boneWeightIndices = boneWeightsIndicesNA,
+                        boneWeights = boneWeights,
+                        startingPositions = blendShapePositionsNA,
+                        startingNormals = normalizedBlendShapeNormalsNA,
+                        startingTangents = normalizedBlendShapeTangentsNA,
+
+                        uniformScale = uniformScale,
+                    };
+
+                    job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
+                }
+                else
+                {
+                    DualQuaternionSkinningPositionNormalJob job =
+                    new DualQuaternionSkinningPositionNormalJob
+                    {
+                        outPositions = skinnedMeshVerticesNA,
+                        outNormals = skinnedMeshNormalsNA,
+
+                        boneChangeDQs = boneChangeDQsNA,
+                        bonesPerVertex = bonesPerVertex,
+                        boneWeightIndices = boneWeightsIndicesNA,
+                        boneWeights = boneWeights,
+                        startingPositions = blendShapePositionsNA,
+                        startingNormals = normalizedBlendShapeNormalsNA,
+
+                        uniformScale = uniformScale,
+                    };
+
+                    job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
+                }
+            }
+            else
+            {
+                DualQuaternionSkinningPositionJob job =
+                new DualQuaternionSkinningPositionJob
+                {
+                    outPositions = skinnedMeshVerticesNA,
+
+                    boneChangeDQs = boneChangeDQsNA,
+                    bonesPerVertex = bonesPerVertex,
+                    boneWeightIndices = boneWeightsIndicesNA,
+                    boneWeights = boneWeights,
+                    startingPositions = blendShapePositionsNA,
+
+                    uniformScale = uniformScale,
+                };
+
+                job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
+            }
         }
 
+        /// <summary>
+        /// Same as CalculateSkinDQSCPUJobVertexBufferPosition, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinDQSCPUJobsVertexBufferPosition
         (
             NativeArray<Vector3> blendShapePositionsNA,
@@ -340,8 +411,27 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            DualQuaternionSkinningVertexDataPositionJob job =
+            new DualQuaternionSkinningVertexDataPositionJob
+            {
+                outData = vertexDataPosition,
+
+                boneChangeDQs = boneChangeDQsNA,
+                bonesPerVertex = bonesPerVertex,
+                boneWeightIndices = boneWeightsIndicesNA,
+                boneWeights = boneWeights,
+                startingPositions = blendShapePositionsNA,
+
+                uniformScale = uniformScale,
+            };
+
+            job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
         }
 
+        /// <summary>
+        /// Same as CalculateSkinDQSCPUJobVertexBufferPositionNormal, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinDQSCPUJobsVertexBufferPositionNormal
         (
             NativeArray<Vector3> blendShapePositionsNA,
@@ -356,8 +446,30 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            DualQuaternionSkinningVertexDataPositionNormalJob job =
+            new DualQuaternionSkinningVertexDataPositionNormalJob
+            {
+                outData = vertexDataPositionNormal,
+
+                boneChangeDQs = boneChangeDQsNA,
+                bonesPerVertex = bonesPerVertex,
+                boneWeightIndices = boneWeightsIndicesNA,
+                boneWeights = boneWeights,
+                startingPositions = blendShapePositionsNA,
+                startingNormals = normalizedBlendShapeNormalsNA,
+
+                skinNormals = skinNormals,
+
+                uniformScale = uniformScale,
+            };
+
+            job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
         }
 
+        /// <summary>
+        /// Same as CalculateSkinDQSCPUJobVertexBufferPositionNormalTangent, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinDQSCPUJobsVertexBufferPositionNormalTangent
         (
             NativeArray<Vector3> blendShapePositionsNA,
@@ -374,6 +486,26 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            DualQuaternionSkinningVertexDataPositionNormalTangentJob job =
+            new DualQuaternionSkinningVertexDataPositionNormalTangentJob
+            {
+                outData = vertexDataPositionNormalTangent,
+
+                boneChangeDQs = boneChangeDQsNA,
+                bonesPerVertex = bonesPerVertex,
+                boneWeightIndices = boneWeightsIndicesNA,
+                boneWeights = boneWeights,
+                startingPositions = blendShapePositionsNA,
+                startingNormals = normalizedBlendShapeNormalsNA,
+                startingTangents = normalizedBlendShapeTangentsNA,
+
+                skinNormals = skinNormals,
+                skinTangents = skinTangents,
+
+                uniformScale = uniformScale,
+            };
+
+            job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
         }
 
         /// <summary>
@@ -638,6 +770,10 @@ namespace UltimateSkin
             job.Run();
         }
 
+        /// <summary>
+        /// Same as CalculateSkinLBSCPUJobDirect, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinLBSCPUJobsDirect
         (
             NativeArray<Vector3> skinnedMeshVerticesNA,
@@ -657,8 +793,69 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            if( skinNormals && meshHasNormals )
+            {
+                if( skinTangents && meshHasTangents )
+                {
+                    LinearBlendSkinningPositionNormalTangentJob job =
+                    new LinearBlendSkinningPositionNormalTangentJob
+                    {
+                        outPositions = skinnedMeshVerticesNA,
+                        outNormals = skinnedMeshNormalsNA,
+                        outTangents = skinnedMeshTangentsNA,
+
+                        boneChangeMatrices = boneChangeMatricesNA,
+                        bonesPerVertex = bonesPerVertex,
+                        boneWeightIndices = boneWeightsIndicesNA,
+                        boneWeights = boneWeights,
+                        startingPositions = blendShapePositionsNA,
+                        startingNormals = normalizedBlendShapeNormalsNA,
+                        startingTangents = normalizedBlendShapeTangentsNA,
+                    };
+
+                    job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
+                }
+                else
+                {
+                    LinearBlendSkinningPositionNormalJob job =
+                    new LinearBlendSkinningPositionNormalJob
+                    {
+                        outPositions = skinnedMeshVerticesNA,
+                        outNormals = skinnedMeshNormalsNA,
+
+                        boneChangeMatrices = boneChangeMatricesNA,
+                        bonesPerVertex = bonesPerVertex,
+                        boneWeightIndices = boneWeightsIndicesNA,
+                        boneWeights = boneWeights,
+                        startingPositions = blendShapePositionsNA,
+                        startingNormals = normalizedBlendShapeNormalsNA,
+                    };
+
+                    job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
+                }
+            }
+            else
+            {
+                LinearBlendSkinningPositionJob job =
+                new LinearBlendSkinningPositionJob
+                {
+                    outPositions = skinnedMeshVerticesNA,
+
+                    boneChangeMatrices = boneChangeMatricesNA,
+                    bonesPerVertex = bonesPerVertex,
+                    boneWeightIndices = boneWeightsIndicesNA,
+                    boneWeights = boneWeights,
+                    startingPositions = blendShapePositionsNA,
+                };
+
+                job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
+            }
         }
 
+        /// <summary>
+        /// Same as CalculateSkinLBSCPUJobVertexBufferPosition, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinLBSCPUJobsVertexBufferPosition
         (
             NativeArray<Vector3> blendShapePositionsNA,
@@ -670,8 +867,25 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            LinearBlendSkinningVertexDataPositionJob job =
+            new LinearBlendSkinningVertexDataPositionJob
+            {
+                outData = vertexDataPosition,
+
+                boneChangeMatrices = boneChangeMatricesNA,
+                bonesPerVertex = bonesPerVertex,
+                boneWeightIndices = boneWeightsIndicesNA,
+                boneWeights = boneWeights,
+                startingPositions = blendShapePositionsNA,
+            };
+
+            job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
         }
 
+        /// <summary>
+        /// Same as CalculateSkinLBSCPUJobVertexBufferPositionNormal, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinLBSCPUJobsVertexBufferPositionNormal
         (
             NativeArray<Vector3> blendShapePositionsNA,
@@ -685,8 +899,28 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            LinearBlendSkinningVertexDataPositionNormalJob job =
+            new LinearBlendSkinningVertexDataPositionNormalJob
+            {
+                outData = vertexDataPositionNormal,
+
+                boneChangeMatrices = boneChangeMatricesNA,
+                bonesPerVertex = bonesPerVertex,
+                boneWeightIndices = boneWeightsIndicesNA,
+                boneWeights = boneWeights,
+                startingPositions = blendShapePositionsNA,
+                startingNormals = normalizedBlendShapeNormalsNA,
+
+                skinNormals = skinNormals,
+            };
+
+            job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
         }
 
+        /// <summary>
+        /// Same as CalculateSkinLBSCPUJobVertexBufferPositionNormalTangent, but the job is scheduled
+        /// over the vertices in batches of innerLoopBatchCount and completed before returning.
+        /// </summary>
         public static void CalculateSkinLBSCPUJobsVertexBufferPositionNormalTangent
         (
             NativeArray<Vector3> blendShapePositionsNA,
@@ -702,6 +936,24 @@ namespace UltimateSkin
             int innerLoopBatchCount
         )
         {
+            LinearBlendSkinningVertexDataPositionNormalTangentJob job =
+            new LinearBlendSkinningVertexDataPositionNormalTangentJob
+            {
+                outData = vertexDataPositionNormalTangent,
+
+                boneChangeMatrices = boneChangeMatricesNA,
+                bonesPerVertex = bonesPerVertex,
+                boneWeightIndices = boneWeightsIndicesNA,
+                boneWeights = boneWeights,
+                startingPositions = blendShapePositionsNA,
+                startingNormals = normalizedBlendShapeNormalsNA,
+                startingTangents = normalizedBlendShapeTangentsNA,
+
+                skinNormals = skinNormals,
+                skinTangents = skinTangents,
+            };
+
+            job.Schedule(blendShapePositionsNA.Length, innerLoopBatchCount).Complete();
         }
     }
 }
