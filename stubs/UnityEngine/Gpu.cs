@@ -211,3 +211,13 @@ namespace UnityEngine
 		}
 	}
 }
+
+namespace UnityEngine.Rendering
+{
+	/// <summary>
+	/// RecalculateTangentsGPU imports this namespace and uses nothing from it: this type makes it exist.
+	/// </summary>
+	internal static class RecalculateTangentsGPUImport
+	{
+	}
+}
