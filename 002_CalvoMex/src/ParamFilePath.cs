@@ -92,7 +92,7 @@ namespace CalvoMex
             {
                 // Only invalid path characters are rejected. Existence and file-name rules are not
                 // checked.
-                char[] ic = Path.GetInvalidPathChars();
+                char[] ic = System.IO.Path.GetInvalidPathChars();
                 if (value.IndexOfAny(ic) != -1)
                     return false;
             }
@@ -135,11 +135,11 @@ namespace CalvoMex
                         if (doCallback)
                         {
                             _onChanged.Invoke(this);
-                            _onValueChanged.Invoke(this);
+                            onValueChanged.Invoke(this);
                             if (interactive)
-                                _onValueChangedInteractive.Invoke(this);
+                                onValueChangedInteractive.Invoke(this);
                             else
-                                _onValueChangedNonInteractive.Invoke(this);
+                                onValueChangedNonInteractive.Invoke(this);
                         }
                     }
                     else

@@ -110,7 +110,7 @@ namespace CalvoMex
 
             // Value events are suppressed while the slider moves; the end event fires once the
             // drag ends.
-            InternalSetValue(value, triggerUnityEvent:true, invokeValueEvents:false);
+            InternalSetValue(value, doCallback:true, interactive:false);
         }
 
         protected override void OnBeginSliderDrag(Slider slider)

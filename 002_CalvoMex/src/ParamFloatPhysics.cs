@@ -117,7 +117,7 @@ namespace CalvoMex
 
             // undoOption Normal is passed while BeginUndo records the step, so each slider tick
             // records nothing on its own.
-            InternalSetValue(value, triggerUnityEvent: true, undoOption: UndoOption.Normal, invokeValueEvents: false);
+            InternalSetValue(value, doCallback: true, undoOption: UndoOption.Normal, interactive: false);
         }
 
         protected override void OnBeginSliderDrag(Slider slider)

@@ -613,13 +613,13 @@ namespace CalvoMex
 		public virtual void RegisterValueXInputField( TMP_InputField inputField )
 			{
 			RecalcValueAsString();
-			UIUtils.RegisterInputField( ref _valueXInputFields, inputField, _valueXAsString, _interactable, onSingleValueChange: OnValueXInputFieldValueChanged );
+			UIUtils.RegisterInputField( ref _valueXInputFields, inputField, _valueXAsString, _interactable, onEndEditCallback: OnValueXInputFieldValueChanged );
 			_valueUIElementsCount++;
 			}
 
 		public virtual void DeregisterValueXInputField( TMP_InputField inputField )
 			{
-			UIUtils.DeregisterInputField( _valueXInputFields, inputField, onSingleValueChange: OnValueXInputFieldValueChanged );
+			UIUtils.DeregisterInputField( _valueXInputFields, inputField, onEndEditCallback: OnValueXInputFieldValueChanged );
 			_valueUIElementsCount--;
 			}
 		
@@ -640,13 +640,13 @@ namespace CalvoMex
 		public virtual void RegisterValueYInputField( TMP_InputField inputField )
 			{
 			RecalcValueAsString();
-			UIUtils.RegisterInputField( ref _valueYInputFields, inputField, _valueYAsString, _interactable, onSingleValueChange: OnValueYInputFieldValueChanged );
+			UIUtils.RegisterInputField( ref _valueYInputFields, inputField, _valueYAsString, _interactable, onEndEditCallback: OnValueYInputFieldValueChanged );
 			_valueUIElementsCount++;
 			}
 
 		public virtual void DeregisterValueYInputField( TMP_InputField inputField )
 			{
-			UIUtils.DeregisterInputField( _valueYInputFields, inputField, onSingleValueChange: OnValueYInputFieldValueChanged );
+			UIUtils.DeregisterInputField( _valueYInputFields, inputField, onEndEditCallback: OnValueYInputFieldValueChanged );
 			_valueUIElementsCount--;
 			}
 		

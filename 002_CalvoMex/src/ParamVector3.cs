@@ -490,14 +490,14 @@ namespace CalvoMex
             RecalcValueAsString();
 
             UIUtils.RegisterInputField(ref _valueXInputFields, inputField, _valueXAsString,
-                _interactable, 20, onValueChanged: OnValueXInputFieldValueChanged);
+                _interactable, 20, onEndEditCallback: OnValueXInputFieldValueChanged);
 
             ++_valueUIElementsCount;
         }
 
         public virtual void DeregisterValueXInputField(TMP_InputField inputField)
         {
-            UIUtils.DeregisterInputField(_valueXInputFields, inputField, onValueChanged: OnValueXInputFieldValueChanged);
+            UIUtils.DeregisterInputField(_valueXInputFields, inputField, onEndEditCallback: OnValueXInputFieldValueChanged);
 
             --_valueUIElementsCount;
         }
@@ -521,14 +521,14 @@ namespace CalvoMex
             RecalcValueAsString();
 
             UIUtils.RegisterInputField(ref _valueYInputFields, inputField, _valueYAsString,
-                _interactable, 20, onValueChanged: OnValueYInputFieldValueChanged);
+                _interactable, 20, onEndEditCallback: OnValueYInputFieldValueChanged);
 
             ++_valueUIElementsCount;
         }
 
         public virtual void DeregisterValueYInputField(TMP_InputField inputField)
         {
-            UIUtils.DeregisterInputField(_valueYInputFields, inputField, onValueChanged: OnValueYInputFieldValueChanged);
+            UIUtils.DeregisterInputField(_valueYInputFields, inputField, onEndEditCallback: OnValueYInputFieldValueChanged);
 
             --_valueUIElementsCount;
         }
@@ -552,14 +552,14 @@ namespace CalvoMex
             RecalcValueAsString();
 
             UIUtils.RegisterInputField(ref _valueZInputFields, inputField, _valueZAsString,
-                _interactable, 20, onValueChanged: OnValueZInputFieldValueChanged);
+                _interactable, 20, onEndEditCallback: OnValueZInputFieldValueChanged);
 
             ++_valueUIElementsCount;
         }
 
         public virtual void DeregisterValueZInputField(TMP_InputField inputField)
         {
-            UIUtils.DeregisterInputField(_valueZInputFields, inputField, onValueChanged: OnValueZInputFieldValueChanged);
+            UIUtils.DeregisterInputField(_valueZInputFields, inputField, onEndEditCallback: OnValueZInputFieldValueChanged);
 
             --_valueUIElementsCount;
         }
@@ -685,7 +685,7 @@ namespace CalvoMex
 
         public virtual void RegisterValueXAdjustSlider(SnapbackSlider slider)
         {
-            UIUtils.RegisterSlider(ref _valueXAdjustSnapbackSliders, slider, 0, -1, 1, _interactable, onValueChanged: OnValueXAdjustSliderValueChanged);
+            UIUtils.RegisterSlider(ref _valueXAdjustSnapbackSliders, slider, 0, -1, 1, _interactable, callback: OnValueXAdjustSliderValueChanged);
 
             slider.onPointerDown.AddListener(OnBeginValueAdjustSliderDrag);
             slider.onPointerUp.AddListener(OnEndValueAdjustSliderDrag);
@@ -693,7 +693,7 @@ namespace CalvoMex
 
         public virtual void DeregisterValueXAdjustSlider(SnapbackSlider slider)
         {
-            UIUtils.DeregisterSlider(_valueXAdjustSnapbackSliders, slider, onValueChanged: OnValueXAdjustSliderValueChanged);
+            UIUtils.DeregisterSlider(_valueXAdjustSnapbackSliders, slider, callback: OnValueXAdjustSliderValueChanged);
 
             slider.onPointerDown.RemoveListener(OnBeginValueAdjustSliderDrag);
             slider.onPointerUp.RemoveListener(OnEndValueAdjustSliderDrag);
@@ -720,7 +720,7 @@ namespace CalvoMex
 
         public virtual void RegisterValueYAdjustSlider(SnapbackSlider slider)
         {
-            UIUtils.RegisterSlider(ref _valueYAdjustSnapbackSliders, slider, 0, -1, 1, _interactable, onValueChanged: OnValueYAdjustSliderValueChanged);
+            UIUtils.RegisterSlider(ref _valueYAdjustSnapbackSliders, slider, 0, -1, 1, _interactable, callback: OnValueYAdjustSliderValueChanged);
 
             slider.onPointerDown.AddListener(OnBeginValueAdjustSliderDrag);
             slider.onPointerUp.AddListener(OnEndValueAdjustSliderDrag);
@@ -728,7 +728,7 @@ namespace CalvoMex
 
         public virtual void DeregisterValueYAdjustSlider(SnapbackSlider slider)
         {
-            UIUtils.DeregisterSlider(_valueYAdjustSnapbackSliders, slider, onValueChanged: OnValueYAdjustSliderValueChanged);
+            UIUtils.DeregisterSlider(_valueYAdjustSnapbackSliders, slider, callback: OnValueYAdjustSliderValueChanged);
 
             slider.onPointerDown.RemoveListener(OnBeginValueAdjustSliderDrag);
             slider.onPointerUp.RemoveListener(OnEndValueAdjustSliderDrag);
@@ -755,7 +755,7 @@ namespace CalvoMex
 
         public virtual void RegisterValueZAdjustSlider(SnapbackSlider slider)
         {
-            UIUtils.RegisterSlider(ref _valueZAdjustSnapbackSliders, slider, 0, -1, 1, _interactable, onValueChanged: OnValueZAdjustSliderValueChanged);
+            UIUtils.RegisterSlider(ref _valueZAdjustSnapbackSliders, slider, 0, -1, 1, _interactable, callback: OnValueZAdjustSliderValueChanged);
 
             slider.onPointerDown.AddListener(OnBeginValueAdjustSliderDrag);
             slider.onPointerUp.AddListener(OnEndValueAdjustSliderDrag);
@@ -763,7 +763,7 @@ namespace CalvoMex
 
         public virtual void DeregisterValueZAdjustSlider(SnapbackSlider slider)
         {
-            UIUtils.DeregisterSlider(_valueZAdjustSnapbackSliders, slider, onValueChanged: OnValueZAdjustSliderValueChanged);
+            UIUtils.DeregisterSlider(_valueZAdjustSnapbackSliders, slider, callback: OnValueZAdjustSliderValueChanged);
 
             slider.onPointerDown.RemoveListener(OnBeginValueAdjustSliderDrag);
             slider.onPointerUp.RemoveListener(OnEndValueAdjustSliderDrag);

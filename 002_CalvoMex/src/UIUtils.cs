@@ -480,6 +480,88 @@ namespace CalvoMex
         }
         #endregion
 
+        #region IndexedToggleGroup
+        /// <summary>
+        /// Registers a given indexed toggle group inside of a given indexed toggle groups HashSet and changes its
+        /// value and interactable status accordingly.
+        /// </summary>
+        /// <param name="indexedToggleGroupsSet">The reference to the HashSet of indexed toggle groups to add the indexed toggle group to.</param>
+        /// <param name="indexedToggleGroup">The indexed toggle group to register and update.</param>
+        /// <param name="value">The new indexed toggle group value to set.</param>
+        /// <param name="interactable">Whether the indexed toggle group is interactable for direction input or not.</param>
+        /// <param name="callback">The method to invoke when the indexed toggle group is changed.</param>
+        public static void RegisterIndexedToggleGroup(ref HashSet<IndexedToggleGroup> indexedToggleGroupsSet, IndexedToggleGroup indexedToggleGroup,
+            int value, bool interactable = true, UnityAction<int> callback = null)
+        {
+            // Check if the set wasn't initialized yet.
+            if (indexedToggleGroupsSet == null)
+            {
+                indexedToggleGroupsSet = new HashSet<IndexedToggleGroup>();
+            }
+
+            // Check if the indexed toggle group isn't already registered.
+            if (indexedToggleGroupsSet.Contains(indexedToggleGroup) == false)
+            {
+                // Register the indexed toggle group.
+                indexedToggleGroupsSet.Add(indexedToggleGroup);
+
+                // Change its value.
+                indexedToggleGroup.value = value;
+
+                // Change its interactable status.
+                indexedToggleGroup.interactable = interactable;
+
+                // Change its value changed status.
+                if (callback != null)
+                {
+                    indexedToggleGroup.onValueChanged.AddListener(callback);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deregisters a given indexed toggle group from a given indexed toggle groups hash set.
+        /// </summary>
+        /// <param name="indexedToggleGroupsSet">The HashSet of indexed toggle groups to remove the indexed toggle group from.</param>
+        /// <param name="indexedToggleGroup">The indexed toggle group to deregister from the indexed toggle groups set.</param>
+        /// <param name="callback">The method to no longer invoke when the indexed toggle group is changed.</param>
+        public static void DeregisterIndexedToggleGroup(HashSet<IndexedToggleGroup> indexedToggleGroupsSet, IndexedToggleGroup indexedToggleGroup, UnityAction<int> callback = null)
+        {
+            // Check if the set is initialized and contains the indexed toggle group.
+            if (indexedToggleGroupsSet != null && indexedToggleGroupsSet.Contains(indexedToggleGroup) == true)
+            {
+                // Deregister the indexed toggle group.
+                indexedToggleGroupsSet.Remove(indexedToggleGroup);
+
+                // Deregister the value changed.
+                if (callback != null)
+                {
+                    indexedToggleGroup.onValueChanged.RemoveListener(callback);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets a given value without notifying the callback to all indexed toggle groups in a given indexed toggle groups HashSet.
+        /// </summary>
+        /// <param name="indexedToggleGroupsSet">The HashSet of indexed toggle groups to set the new value to.</param>
+        /// <param name="value">The new indexed toggle group value to set.</param>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static void SetIndexedToggleGroupsValueWithoutNotify(HashSet<IndexedToggleGroup> indexedToggleGroupsSet, int value)
+        {
+            // Check if the set is initialized.
+            if (indexedToggleGroupsSet != null)
+            {
+                // Go through each indexed toggle group in the set.
+                foreach (IndexedToggleGroup indexedToggleGroup in indexedToggleGroupsSet)
+                {
+                    // Update the indexed toggle group without notify.
+                    indexedToggleGroup.SetValueWithoutNotify(value);
+                }
+            }
+        }
+        #endregion
+
         #region Toggle
         /// <summary>
         /// Registers a given toggle inside of a given toggles HashSet and changes its
