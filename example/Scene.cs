@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using CalvoMex;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 /// <summary>A set as a user of the framework writes one: a few params and an action.</summary>
 public class MovementSet : ControllablesSet
@@ -51,9 +52,13 @@ public class Scene : System.IDisposable
 		systemRoot = system.AddComponent<SystemRootControllablesSetContainer>();
 		preferences = Child(system, "Preferences").AddComponent<PreferencesSystem>();
 		undo = new GameObject("Undo");
+		undo.SetActive(false);
 		undoManager = undo.AddComponent<UndoManager>();
+		undoManager.undoActionReference = new InputActionReference();
+		undoManager.redoActionReference = new InputActionReference();
 		root.SetActive(true);
 		system.SetActive(true);
+		undo.SetActive(true);
 	}
 
 	public static GameObject Child(GameObject parent, string name)
@@ -93,7 +98,7 @@ public class Scene : System.IDisposable
 			speed.ValueInteractive = 2.5f;
 			scene.AdvanceFrames(1);
 			System.Console.WriteLine($"Changed speed to {speed.Value}, undo steps {scene.undoManager.UndoStateChangesCount}");
-			UndoManager.Undo();
+			scene.undoManager.undoActionReference.action.Perform(); // the user presses the undo key
 			System.Console.WriteLine($"Undone: speed {speed.Value}, undo steps {scene.undoManager.UndoStateChangesCount}");
 		}
 		Directory.Delete(folder, true);

@@ -139,12 +139,15 @@ namespace UnityEngine
 			gameObject.components.Remove(this);
 		}
 
-		/// <summary>Lifecycle methods are found by name, public or not, as Unity does.</summary>
+		/// <summary>Lifecycle methods are found by name, public or not, on the class or a base, as Unity does.</summary>
 		internal void InvokeMessage(string methodName)
 		{
-			var method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
-				null, Type.EmptyTypes, null);
-			method?.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null);
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+			for (var type = GetType(); type != null; type = type.BaseType)
+			{
+				var method = type.GetMethod(methodName, flags, null, Type.EmptyTypes, null);
+				if (method != null) { method.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null); return; }
+			}
 		}
 	}
 
