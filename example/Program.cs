@@ -12,6 +12,7 @@ public static class Program
     public static void Main()
     {
         SkinMesh();
+        Scene.Run();
     }
 
     /// <summary>
