@@ -532,7 +532,7 @@ namespace CalvoMex
                                     UndoManager.RegisterStateChange(new ParamStateChange(this) { beginOverrideEnabled = _overrideEnabled, endOverrideEnabled = value });
                                 break;
                             case UndoOption.Force:
-                                UndoManager.RegisterStateChange(new ParamStateChange(this));
+                                UndoManager.RegisterStateChange(new ParamStateChange(this) { endOverrideEnabled = value });
                                 break;
                             default:
                                 break;

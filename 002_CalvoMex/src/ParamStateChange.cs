@@ -43,11 +43,11 @@ namespace CalvoMex
             _param = param;
             _isOverrideType = _param.IsOverrideType;
 
-            // The begin state is taken now. endOverrideEnabled stays false until it is set by the
-            // caller or by CaptureEndStateInternal.
+            // The begin state is taken now, and the end state starts equal to it until it is set
+            // by the caller or by CaptureEndStateInternal.
             if (_param.IsOverrideType)
             {
-                beginOverrideEnabled = _param.OverrideEnabled;
+                beginOverrideEnabled = endOverrideEnabled = _param.OverrideEnabled;
             }
             _paramPath = param.FullPath;
         }
