@@ -52,13 +52,13 @@ namespace CalvoMex
             return false; // This region should never be reached
         }
         /// <summary>
-        /// Only key presence counts: a literal mapped to false still evaluates as true.
+        /// A literal missing from the dictionary evaluates as false.
         /// </summary>
         public bool Eval(Dictionary<string, bool> trueLiteralsDict)
         {
             LiteralEvaluator literalEvaluator = (string literal) =>
             {
-                return trueLiteralsDict.ContainsKey(literal);
+                return trueLiteralsDict.TryGetValue(literal, out bool value) && value;
             };
             return Eval(literalEvaluator);
         }
@@ -207,6 +207,9 @@ namespace CalvoMex
                 {
                     case Token.TokenType.LITERAL:
                         resultQueue.Enqueue(tok);
+                        // A NOT directly before a literal applies to that literal alone.
+                        if (stack.Count > 0 && stack.Peek().type == Token.TokenType.NOT)
+                            resultQueue.Enqueue(stack.Pop());
                         continue;
                     case Token.TokenType.OPEN_PAREN:
                     case Token.TokenType.NOT:

@@ -14,13 +14,14 @@ namespace CalvoMex
         public static string GetUid(string requested) {
             string trimmedRequest = requested;
             // When taken, a trailing "_digits" suffix is stripped first. If that base is free it
-            // is returned as is. Otherwise "_0", "_1", … are appended to the full request until
-            // one is free, e.g. "box" taken gives "box_0".
+            // is returned as is. Otherwise "_0", "_1", … are appended to the base until one is
+            // free, e.g. "box" taken gives "box_0".
             if (assignedUids.Contains(trimmedRequest)) {
-                trimmedRequest = Regex.Replace(requested, @"_\d+$", "");
+                string baseUid = Regex.Replace(requested, @"_\d+$", "");
+                trimmedRequest = baseUid;
                 int appendedUidIndex = 0;
                 while (assignedUids.Contains(trimmedRequest)) { // Get a new unique name by attaching suffix
-                    trimmedRequest = requested + "_" + appendedUidIndex;
+                    trimmedRequest = baseUid + "_" + appendedUidIndex;
                     appendedUidIndex++;
                 }
                 assignedUids.Add(trimmedRequest);
