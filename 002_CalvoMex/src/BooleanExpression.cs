@@ -52,7 +52,7 @@ namespace CalvoMex
             return false; // This region should never be reached
         }
         /// <summary>
-        /// A literal missing from the dictionary evaluates as false.
+        /// Each literal takes its value from the dictionary; a missing one is false.
         /// </summary>
         public bool Eval(Dictionary<string, bool> trueLiteralsDict)
         {
