@@ -273,7 +273,10 @@ namespace CalvoMex
                             UndoManager.RegisterStateChange(stateChange);
                         }
                         else
+                        {
                             OverrideEnabled = true;
+                            InternalSetValue(value, true, UndoOption.Skip, true);
+                        }
                     }
                     else
                         InternalSetValue(value, true, UndoOption.Force, true);

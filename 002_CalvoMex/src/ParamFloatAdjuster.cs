@@ -184,6 +184,7 @@ namespace CalvoMex
                     SyncValueUIElements();
                     if (doCallback) // send the callback if doCallback = true
                     {
+                        _onChanged.Invoke(this);
                         _onValueChanged.Invoke(this);
                         if (interactive)
                             this._onValueChangedInteractive.Invoke(this);

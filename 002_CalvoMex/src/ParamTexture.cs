@@ -116,7 +116,7 @@ namespace CalvoMex
         /// Initializes the instance.
         /// </summary>
         /// <param name="texture"> Default texture. </param>
-        protected void Init(Texture texture = null)
+        protected void Init(Texture texture)
         {
             // The texture given here is the only value; it is not kept as a separate default.
             _texture = texture;

@@ -22,8 +22,8 @@ namespace CalvoMex
         {
             // Set first so the override flag already holds before anything else in Init runs.
             _isOverrideType = true;
-            // Binds to the Init(Texture) overload with null, which sets _texture to null.
-            Init(null);
+            // The base Init adds the Param and ParamTexture tags.
+            base.Init();
 
             // Tags this instance as the override variant.
             AddTag("ParamTextureOverride");
