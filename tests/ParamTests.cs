@@ -273,7 +273,7 @@ public class ParamTests
 		var active = s.GetGroupAtPath("Active");
 		s.f.Value = 0.3f; s.s.Value = "changed";
 		s.s.isStorable = false;
-		((Action)s.GetControllableAtPath("Active/RefreshActiveParams")).Trigger();
+		active.GlobalSelect(); // selecting the group refreshes it
 		var listed = active.GetControllables().OfType<Param>().Where(p => p.Group != active).ToList();
 		Assert.Equal(new Param[] { s.f }, listed);
 		Assert.Same(s.GetGroupAtPath("A/B"), s.f.Group); // listed, not moved
@@ -281,6 +281,10 @@ public class ParamTests
 		((Action)s.GetControllableAtPath("Active/ResetAllActiveParams")).Trigger();
 		Assert.Equal((0.5f, false), (s.f.Value, s.b.Value));
 		Assert.DoesNotContain(s.f, active.GetControllables());
+		s.f.Value = 0.2f;
+		((Action)s.GetControllableAtPath("Active/RefreshActiveParams")).Trigger();
+		Assert.Contains(s.f, active.GetControllables());
+		Assert.Null(scene.movement.GetGroupAtPath("Active")); // only a set that asks for it
 	}
 
 	[Fact]
@@ -298,6 +302,7 @@ public class ParamTests
 		Assert.Same(set, ControllablesSetContainer.FindControllablesSetAtPath("Scene/Player/Tools/Params"));
 		Assert.Same(scene.movement, ControllablesSetContainer.FindControllablesSetAtPath("/Scene/Player/Movement"));
 		Assert.Same(set.b, ControllablesSetContainer.FindControllableAtPath("Scene/Player/Tools/Params/b"));
+		Assert.Equal(("Player/Delete", "Scene/Player/Delete"), (scene.playerContainer.DeleteAction.Path, scene.playerContainer.DeleteAction.FullPath));
 		Assert.Same(scene.playerContainer.DeleteAction, ControllablesSetContainer.FindControllableAtPath("Scene/Player/Delete"));
 		Assert.Same(scene.preferences, ControllablesSetContainer.FindControllablesSetAtPath("System/Preferences"));
 		Assert.Null(ControllablesSetContainer.FindControllablesSetAtPath("Scene/Nowhere/Params"));
