@@ -54,7 +54,7 @@ namespace CalvoMex
         private static void OnPreferenceChanged(Param param) {
             try {
                 EnsureDatabase();
-                BsonDocument doc = param.StoreBSON();
+                BsonDocument doc = param.StoreBSON(null, true);
                 if (doc != null) {
                     doc["_id"] = param.PreferenceId;
                     doc["_lastUsed"] = DateTime.UtcNow;
@@ -110,7 +110,7 @@ namespace CalvoMex
                     // First time this key is seen, so the current value is written as the stored
                     // default.
                     if (doc == null) {
-                        doc = param.StoreBSON();
+                        doc = param.StoreBSON(null, true);
                         if (doc != null) {
                             doc["_id"] = param.PreferenceId;
                             doc["_lastUsed"] = DateTime.UtcNow;
@@ -131,7 +131,7 @@ namespace CalvoMex
                         }
                         catch (Exception ex) {
                             Debug.LogWarning($"PreferencesSystem: failed to restore preference '{param.PreferenceId}', replacing stored entry: {ex}");
-                            doc = param.StoreBSON();
+                            doc = param.StoreBSON(null, true);
                             if (doc != null) {
                                 doc["_id"] = param.PreferenceId;
                                 doc["_lastUsed"] = DateTime.UtcNow;
