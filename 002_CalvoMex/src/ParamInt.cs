@@ -793,12 +793,16 @@ namespace CalvoMex
         /// </summary>
         protected virtual void OnValueInputFieldValueChanged(string value)
         {
-            // Unparsable text, including numbers outside the int range, is ignored and the field
-            // keeps what was typed.
+            // Unparsable text, including numbers outside the int range, is refused and the fields
+            // show the current value again.
             if (Int32.TryParse(value, out int intValue))
             {
                 // Goes through ValueInteractive, so typed values are clamped and undoable.
                 ValueInteractive = intValue;
+            }
+            else
+            {
+                SyncValueUIElements();
             }
         }
 

@@ -575,8 +575,9 @@ namespace CalvoMex
         {
             base.SyncInteractable();
 
-            // The base call covers input fields; dropdowns are added here.
+            // The base call covers input fields; dropdowns and indexed toggle groups are added here.
             UIUtils.SetDropdownsInteractable(_valueDropdowns, _interactable);
+            UIUtils.SetIndexedToggleGroupsInteractable(_registeredIndexedToggleGroups, _interactable);
         }
 
         /// <summary>

@@ -542,6 +542,25 @@ namespace CalvoMex
         }
 
         /// <summary>
+        /// Sets a given interactable status to all indexed toggle groups in a given indexed toggle groups HashSet.
+        /// </summary>
+        /// <param name="indexedToggleGroupsSet">The HashSet of indexed toggle groups to set the interactable status to.</param>
+        /// <param name="interactable">The new interactable status to set.</param>
+        public static void SetIndexedToggleGroupsInteractable(HashSet<IndexedToggleGroup> indexedToggleGroupsSet, bool interactable)
+        {
+            // Check if the set is initialized.
+            if (indexedToggleGroupsSet != null)
+            {
+                // Go through each indexed toggle group in the set.
+                foreach (IndexedToggleGroup indexedToggleGroup in indexedToggleGroupsSet)
+                {
+                    // Update the indexed toggle group.
+                    indexedToggleGroup.interactable = interactable;
+                }
+            }
+        }
+
+        /// <summary>
         /// Sets a given value without notifying the callback to all indexed toggle groups in a given indexed toggle groups HashSet.
         /// </summary>
         /// <param name="indexedToggleGroupsSet">The HashSet of indexed toggle groups to set the new value to.</param>

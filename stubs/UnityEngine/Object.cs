@@ -164,6 +164,15 @@ namespace UnityEngine
 			all.Add(this);
 		}
 
+		/// <summary>Host side: typeof(RectTransform) among the types makes a UI object, whose transform is a RectTransform.</summary>
+		public GameObject(string name, params Type[] types) : this(name)
+		{
+			if (Array.IndexOf(types, typeof(RectTransform)) < 0) return;
+			components.Remove(transform);
+			transform = new RectTransform { gameObject = this };
+			components.Insert(0, transform);
+		}
+
 		public Transform transform { get; }
 		public bool activeSelf { get; private set; } = true;
 		internal bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
