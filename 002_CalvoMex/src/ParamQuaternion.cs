@@ -83,9 +83,9 @@ namespace CalvoMex
             }
         }
 
-        public override void RestoreFromBSON(BsonDocument bd, BooleanExpression tagMatchExpression = null, bool setMissingToDefault = true)
+        protected override void InternalRestoreFromBSON(BsonDocument bd, bool setMissingToDefault)
         {
-            base.RestoreFromBSON(bd, tagMatchExpression, setMissingToDefault);
+            base.InternalRestoreFromBSON(bd, setMissingToDefault);
             if(bd != null && bd.ContainsKey("value"))
             {
                 var valueArray = bd["value"].AsArray;
