@@ -189,10 +189,16 @@ public class UndoTests
 	}
 
 	[Fact]
-	public void DisabledPhysicsManagerRecordsNothingAndParamsFallBackToTheUndoManager()
+	public void DisabledPhysicsManagerRecordsNothingAndListenersFillTheParamsOwnStep()
 	{
 		using var scene = new TestScene();
 		var set = AddSet(scene);
+		var speed = scene.movement.speed;
+		// A game's own physics state joins the step through the fill event.
+		set.mass.BeginFillManualPhysicsStateChangeList.AddListener((mass, fill) => { fill.Add(new ParamFloatStateChange(speed, speed.Value, 3f)); speed.Value = 3f; });
+		var undone = new List<StateChange>();
+		UnityEngine.Events.UnityAction<UndoManager, StateChange> heard = (manager, change) => undone.Add(change);
+		UndoManager.OnUndo.AddListener(heard);
 		GlobalPhysicsUndoManager.Enabled = false;
 		try
 		{
@@ -203,10 +209,31 @@ public class UndoTests
 			set.mass.ValueInteractive = 2f;
 			var list = Assert.IsType<StateChangeList>(Assert.Single(scene.undoManager.UndoStateChanges));
 			Assert.Equal("", list.label);
+			Assert.Equal(2, list.Count);
 			UndoManager.Undo();
-			Assert.Equal(1f, set.mass.Value);
+			Assert.Equal((1f, 1f), (set.mass.Value, speed.Value));
+			Assert.Same(list, Assert.Single(undone));
 		}
+		finally
+		{
+			GlobalPhysicsUndoManager.Enabled = true;
+			UndoManager.OnUndo.RemoveListener(heard);
+		}
+	}
+
+	[Theory, InlineData(true, true), InlineData(false, true), InlineData(true, false)]
+	public void PhysicsFloatValueInteractiveIsAnInteractiveChange(bool physicsUndo, bool undoEnabled)
+	{
+		using var scene = new TestScene();
+		var mass = AddSet(scene).mass;
+		mass.undoEnabled = undoEnabled;
+		int interactive = 0, nonInteractive = 0;
+		mass.OnValueChangedInteractive.AddListener(p => interactive++);
+		mass.OnValueChangedNonInteractive.AddListener(p => nonInteractive++);
+		GlobalPhysicsUndoManager.Enabled = physicsUndo;
+		try { mass.ValueInteractive = 1.6f; }
 		finally { GlobalPhysicsUndoManager.Enabled = true; }
+		Assert.Equal((1, 0), (interactive, nonInteractive));
 	}
 
 	[Fact]

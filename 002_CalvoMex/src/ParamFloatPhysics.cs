@@ -35,7 +35,7 @@ namespace CalvoMex
                     _onBeginInteractiveValueChange.Invoke(this);
 
                     if (useCustomInteractiveUndo || !undoEnabled)
-                        InternalSetValue(value);
+                        InternalSetValue(value, true, UndoOption.Normal, true);
                     else
                     {
                         if (GlobalPhysicsUndoManager.Enabled)
@@ -45,7 +45,7 @@ namespace CalvoMex
                             float lastInternalValue = _value;
                             GlobalPhysicsUndoManager.BeginChange(_physicsObject);
 
-                            InternalSetValue(value);
+                            InternalSetValue(value, true, UndoOption.Normal, true);
 
                             ParamFloatStateChange stateChange = new ParamFloatStateChange(this, lastInternalValue, _value);
 
@@ -63,7 +63,7 @@ namespace CalvoMex
                             stateChangeList.Add(valueStateChange);
 
                             _beginFillManualPhysicsStateChangeList.Invoke(this, stateChangeList);
-                            InternalSetValue(value);
+                            InternalSetValue(value, true, UndoOption.Normal, true);
 
                             // End state is captured before the end event so listeners see the list
                             // with the value entry already complete.

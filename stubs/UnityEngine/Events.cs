@@ -6,6 +6,7 @@ namespace UnityEngine.Events
 {
 	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
+	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
 	public abstract class UnityEventBase
 	{
@@ -51,9 +52,14 @@ namespace UnityEngine.Events
 		}
 	}
 
-	/// <summary>The project adds no listener to a two-argument event, so an invoke has no one to call.</summary>
 	public class UnityEvent<T0, T1> : UnityEventBase
 	{
-		public void Invoke(T0 arg0, T1 arg1) { }
+		public void AddListener(UnityAction<T0, T1> call) => AddCall(call);
+		public void RemoveListener(UnityAction<T0, T1> call) => RemoveCall(call);
+
+		public void Invoke(T0 arg0, T1 arg1)
+		{
+			foreach (UnityAction<T0, T1> call in Calls()) call(arg0, arg1);
+		}
 	}
 }
