@@ -217,6 +217,30 @@ public class UIBindingTests
 		Assert.Equal(3f, slider.value);
 	}
 
+	[Fact]
+	public void SliderMoveWithoutThePointerIsOneChangeAndOneUndoStep()
+	{
+		using var scene = new TestScene();
+		var set = Widgets(scene);
+		var slider = W<ExtendedSlider>();
+		set.f.RegisterValueSlider(slider);
+		slider.OnMove(new AxisEventData { moveDir = MoveDirection.Right });
+		Assert.Equal((12f, 1), (set.f.Value, scene.undoManager.UndoStateChangesCount));
+		slider.OnMove(new AxisEventData { moveDir = MoveDirection.Left });
+		Assert.Equal((10f, 2), (set.f.Value, scene.undoManager.UndoStateChangesCount));
+		UndoManager.Undo();
+		Assert.Equal(12f, set.f.Value);
+
+		// A snapback slider is at rest again when its move ends.
+		var snapback = W<SnapbackSlider>();
+		set.adjuster.RegisterValueSlider(snapback);
+		int begun = 0, ended = 0;
+		set.adjuster.OnBeginInteractiveValueChange.AddListener(a => begun++);
+		set.adjuster.OnEndInteractiveValueChange.AddListener(a => ended++);
+		snapback.OnMove(new AxisEventData { moveDir = MoveDirection.Up });
+		Assert.Equal((0f, 0f, 1, 1), (snapback.value, set.adjuster.Value, begun, ended));
+	}
+
 	[Theory]
 	[InlineData("adjuster")]
 	[InlineData("v2")]

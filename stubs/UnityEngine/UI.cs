@@ -1,11 +1,18 @@
 // A stand-in for the Unity engine, written from this project's calls: UnityEngine.UI widgets and
-// the pointer events that the UI event system hands them (the host raises those).
+// the pointer and move events that the UI event system hands them (the host raises those).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.EventSystems
 {
 	public class PointerEventData { }
+
+	public enum MoveDirection { Left, Up, Right, Down, None }
+
+	public class AxisEventData
+	{
+		public MoveDirection moveDir { get; set; }
+	}
 }
 
 namespace UnityEngine.UI
@@ -17,6 +24,9 @@ namespace UnityEngine.UI
 		/// <summary>Host side: the pointer pressed on or released from the widget.</summary>
 		public virtual void OnPointerDown(PointerEventData eventData) { }
 		public virtual void OnPointerUp(PointerEventData eventData) { }
+
+		/// <summary>Host side: a key or gamepad moved the widget.</summary>
+		public virtual void OnMove(AxisEventData eventData) { }
 	}
 
 	public class Button : Selectable
@@ -57,6 +67,14 @@ namespace UnityEngine.UI
 		public virtual float value { get => _value; set => Set(value, true); }
 
 		public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+		/// <summary>A move steps the value by a tenth of the range: right and up forward, left and down back.</summary>
+		public override void OnMove(AxisEventData eventData)
+		{
+			float step = (_maxValue - _minValue) / 10f;
+			if (eventData.moveDir == MoveDirection.Right || eventData.moveDir == MoveDirection.Up) value = _value + step;
+			else if (eventData.moveDir == MoveDirection.Left || eventData.moveDir == MoveDirection.Down) value = _value - step;
+		}
 
 		void Set(float input, bool notify)
 		{

@@ -36,6 +36,16 @@ namespace UltimateUtilities
 			onPointerUp.Invoke(this);
 		}
 
+		/// <summary>
+		/// A move made without the pointer is told as its own begin and end, so it is one change.
+		/// </summary>
+		public override void OnMove(AxisEventData eventData)
+		{
+			onMoveBegin.Invoke(this);
+			base.OnMove(eventData);
+			onMoveEnd.Invoke(this);
+		}
+
 		#endregion
 	}
 }

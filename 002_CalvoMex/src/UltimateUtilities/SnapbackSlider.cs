@@ -40,6 +40,18 @@ namespace UltimateUtilities
 			onPointerUp.Invoke(this);
 		}
 
+		/// <summary>
+		/// A move made without the pointer is told as its own begin and end, so it is one change; it
+		/// snaps back before the end is told, as a release does.
+		/// </summary>
+		public override void OnMove(AxisEventData eventData)
+		{
+			onMoveBegin.Invoke(this);
+			base.OnMove(eventData);
+			value = 0f;
+			onMoveEnd.Invoke(this);
+		}
+
 		#endregion
 	}
 }
