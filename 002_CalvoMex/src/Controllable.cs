@@ -858,7 +858,7 @@ namespace CalvoMex
             {
                 _onGlobalSelect.Invoke(this);
                 _onGlobalSelectControllable.Invoke(this);
-                _onGlobalSelectControllableInteractive.Invoke(this);
+                _onGlobalSelectControllableNonInteractive.Invoke(this);
             }
         }
         public virtual void GlobalSelectInteractive()
