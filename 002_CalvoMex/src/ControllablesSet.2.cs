@@ -890,6 +890,8 @@ namespace CalvoMex
             _controllables.Clear();
             _controllablesList.Clear();
             _altGroupControllables.Clear();
+            totalParamCount = 0;
+            totalActionCount = 0;
             foreach (var group in _controllablesSetGroups) {
                 group.PrepareForRebuild();
             }
