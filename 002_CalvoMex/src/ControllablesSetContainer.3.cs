@@ -1735,7 +1735,7 @@ namespace CalvoMex
                 if (isRoot)
                 {
                     if (Root == null)
-                        Root = this;
+                        _root = this;
                     else
                     {
                         isRoot = false;
@@ -1773,6 +1773,10 @@ namespace CalvoMex
                 // Children are awakened after this container has its params and path, so when they
                 // attach they find a ready parent.
                 AwakenChildrenRecursive(transform);
+
+                // Root listeners run only once this container and its children are initialised.
+                if (isRoot)
+                    Root = this;
             }
         }
         
