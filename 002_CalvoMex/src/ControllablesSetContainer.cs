@@ -2190,12 +2190,13 @@ namespace CalvoMex
     
         protected virtual void CheckForPhysicsObjectsRecursive(Transform transform)
         {
-            var interactivePhysicsObject = transform.GetComponent<IGlobalInteractivePhysicsObject>();
-
-            if (interactivePhysicsObject != null)
+            foreach (var interactivePhysicsObject in transform.GetComponents<IGlobalInteractivePhysicsObject>())
             {
-                containsPhysicsObjects = true;
-                return;
+                if (!(interactivePhysicsObject is ControllablesSetContainer))
+                {
+                    containsPhysicsObjects = true;
+                    return;
+                }
             }
 
             foreach (var childTransform in transform)
