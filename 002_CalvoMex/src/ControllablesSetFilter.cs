@@ -221,10 +221,14 @@ namespace CalvoMex
         public UnityEvent<ControllablesSetFilter> OnGlobalDeselect { get => _onGlobalDeselect; }
 
         /// <summary>
-        /// Only RectTransform indicators are refreshed here. Toggles are given the value when they
-        /// are registered and are not touched on a later change.
+        /// RectTransform indicators and registered toggles are refreshed here. Toggles are updated
+        /// without raising their value-changed callbacks.
         /// </summary>
-        protected virtual void SyncGlobalSelected() => UIUtils.SetIndicatorsValue(globalSelectedIndicators, _globalSelected);
+        protected virtual void SyncGlobalSelected()
+        {
+            UIUtils.SetIndicatorsValue(globalSelectedIndicators, _globalSelected);
+            UIUtils.SetTogglesValueWithoutNotify(_globalSelectedToggles, _globalSelected);
+        }
 
         /// <summary>
         /// Register and sync an indicator for this filter on this <see cref="RectTransform"/>.
@@ -601,6 +605,8 @@ namespace CalvoMex
         {
             // Listeners are detached before OnDisposed fires, so a handler that touches the set
             // causes no more callbacks here. Calling Dispose twice raises OnDisposed twice.
+            if (ReferenceEquals(_globalSelectedControllablesSetFilter, this))
+                GlobalSelected = false;
             ControllablesSet.OnControllablesChanged.RemoveListener(OnControllablesSetChanged);
             ControllablesSet.OnDisposed.RemoveListener(OnControllablesSetDisposed);
             _onDisposed.Invoke(this);
