@@ -998,6 +998,8 @@ namespace CalvoMex
             _controllables.Clear();
             _controllablesList.Clear();
             _altGroupControllables.Clear();
+            totalActionCount = 0;
+            totalParamCount = 0;
             wasBuilt = false;
 
             foreach (ControllablesSetGroup group in _controllablesSetGroups)
