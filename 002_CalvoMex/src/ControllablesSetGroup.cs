@@ -862,6 +862,8 @@ namespace CalvoMex
             _controllables.Clear();
             _controllablesList.Clear();
             _altGroupControllables.Clear();
+            totalParamCount = 0;
+            totalActionCount = 0;
             wasBuilt = false;
 
             foreach (ControllablesSetGroup group in _controllablesSetGroups)
