@@ -87,6 +87,7 @@ namespace CalvoMex
 
             // Both ends are inclusive, so 180 and -180 are both kept as they are. 540 gives 180,
             // and -540 gives -180.
+            if (value > 180 || value < -180) { value %= 360f; }
             while (value > 180) { value -= 360; }
             while (value < -180) { value += 360; }
 
