@@ -63,6 +63,7 @@ namespace CalvoMex
 			// to -170.0, and -200 wraps to 160. Both 180 and -180 are kept as they are, so either
 			// end of the range can be stored.
 			float result = (float)Math.Round(f, _precision, MidpointRounding.AwayFromZero);
+			if (result > 180f || result < -180f) result %= 360f;
 			while(result > 180f) result -= 360f;
 			while(result < -180f) result += 360f;
 			return result;
@@ -148,6 +149,7 @@ namespace CalvoMex
 			// This repeats the rounding and wrapping of GetCheckValue. It sets no minimum against
 			// the current Max.
 			float val = (float)Math.Round(value, _precision, MidpointRounding.AwayFromZero);
+			if (val > 180f || val < -180f) val %= 360f;
 			while(val > 180f) val -= 360f;
 			while(val < -180f) val += 360f;
 
@@ -170,6 +172,7 @@ namespace CalvoMex
 		protected override void InternalSetMax(float value)
 		{
 			float val = (float)Math.Round(value, _precision, MidpointRounding.AwayFromZero);
+			if (val > 180f || val < -180f) val %= 360f;
 			while(val > 180f) val -= 360f;
 			while(val < -180f) val += 360f;
 
