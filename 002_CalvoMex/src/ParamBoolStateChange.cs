@@ -94,6 +94,7 @@ namespace CalvoMex
 		protected override void DoInternal()
 		{
 			ValidateParam();
+			if(_paramBool == null) return;
 			// The override flag is restored before the value, so the value is assigned with the
 			// matching override state.
 			if(_param.IsOverrideType)
@@ -103,6 +104,7 @@ namespace CalvoMex
 		protected override void UndoInternal()
 		{
 			ValidateParam();
+			if(_paramBool == null) return;
 			if(_param.IsOverrideType)
 				_param.OverrideEnabled = beginOverrideEnabled;
 			_paramBool.Value = beginValue;
