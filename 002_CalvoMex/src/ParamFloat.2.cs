@@ -470,9 +470,10 @@ namespace CalvoMex
                         }
                         else
                         {
-                            // With undo disabled on an override type, only OverrideEnabled is set
-                            // here; the value is not passed to InternalSetValue in this branch.
+                            // With undo disabled on an override type, OverrideEnabled and the value
+                            // are set here without any undo entry.
                             this.OverrideEnabled = true;
+                            this.InternalSetValue(value, true, CalvoMex.Controllable.UndoOption.Skip, true);
                         }
                     }
                     else
