@@ -63,6 +63,8 @@ namespace CalvoMex
         protected override void DoInternal()
         {
             ValidateParam();
+            if (_param == null)
+                return;
             if (_param.IsOverrideType)
                 _param.OverrideEnabled = endOverrideEnabled;
             _paramFloat.Value = endValue;
@@ -71,6 +73,8 @@ namespace CalvoMex
         protected override void UndoInternal()
         {
             ValidateParam();
+            if (_param == null)
+                return;
             if (_param.IsOverrideType)
                 _param.OverrideEnabled = beginOverrideEnabled;
             _paramFloat.Value = beginValue;
@@ -83,6 +87,8 @@ namespace CalvoMex
         public override void Interpolate(float t)
         {
             ValidateParam();
+            if (_param == null)
+                return;
             _paramFloat.Value = Mathf.Lerp(beginValue, endValue, t);
         }
     }
