@@ -306,9 +306,10 @@ namespace CalvoMex
                             }
                             else
                             {
-                                // With undo disabled only the override flag is set, and the new
-                                // value is not applied.
+                                // With undo disabled the override flag is set and the new value is
+                                // applied without an undo step.
                                 OverrideEnabled = true;
+                                InternalSetValue(value, doCallback: true, undoOption: UndoOption.Skip, interactive: true);
                             }
                         }
                         else
