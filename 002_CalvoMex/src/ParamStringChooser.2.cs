@@ -142,6 +142,12 @@ namespace CalvoMex
             {
                 if (!string.IsNullOrEmpty(choice))
                 {
+                    if (_choiceToIndex.ContainsKey(choice))
+                    {
+                        Debug.LogWarning("ParamStringChooser: Choice " + choice + " already exists.");
+                        continue;
+                    }
+
                     _choices.Add(choice);
                     _choiceToIndex.Add(choice, index);
 
@@ -157,6 +163,11 @@ namespace CalvoMex
                 {
                     Debug.LogWarning("ParamStringChooser: Empty choice provided in newChoices argument. Skipping.");
                 }
+            }
+
+            if (_valueDropdowns != null)
+            {
+                SetDropdownsOptions(_valueDropdowns, _valueDropdownOptions);
             }
 
             if (currentValueIndex != -1)
