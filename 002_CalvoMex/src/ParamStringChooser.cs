@@ -216,8 +216,8 @@ namespace CalvoMex
         /// <param name="newChoices"> New choices list. </param>
         public virtual void SetChoices(List<string> newChoices)
         {
-            // newChoices must not be null and must hold no duplicates, since Dictionary.Add throws
-            // on a repeated key; by then the old choices are already gone.
+            // newChoices must not be null. A repeated choice is skipped with a warning, as AddChoice
+            // does.
             _choices.Clear();
             _choiceToIndex.Clear();
             _valueDropdownOptions.Clear();
@@ -230,6 +230,12 @@ namespace CalvoMex
             {
                 if (!string.IsNullOrEmpty(choice))
                 {
+                    if (_choiceToIndex.ContainsKey(choice))
+                    {
+                        Debug.LogWarning("ParamStringChooser: Choice " + choice + " already exists.");
+                        continue;
+                    }
+
                     _choices.Add(choice);
                     _choiceToIndex.Add(choice, counter);
 
@@ -248,6 +254,11 @@ namespace CalvoMex
                 {
                     Debug.LogWarning("ParamStringChooser: Empty choice provided in newChoices argument. Skipping.");
                 }
+            }
+
+            if (_valueDropdowns != null)
+            {
+                UIUtils.SetDropdownsOptions(_valueDropdowns, _valueDropdownOptions);
             }
 
             // The current value survives, so only the index and UI are refreshed, with no undo
