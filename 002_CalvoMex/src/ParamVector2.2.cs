@@ -465,7 +465,7 @@ namespace CalvoMex
 
                 // Changes from each frame are kept out of the undo history; the drag is recorded
                 // as one state change when it ends.
-                InternalSetValue(adjustedValue, undoOption: UndoOption.Skip);
+                InternalSetValue(adjustedValue, undoOption: UndoOption.Skip, interactive: true);
 
                 if (_value.x != beginValue.x)
                     xChange = 0;
