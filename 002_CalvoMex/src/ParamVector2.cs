@@ -688,7 +688,7 @@ namespace CalvoMex
 					}
 
 				// We can safely skip undo here, as it's handled separately for interactive changes
-				InternalSetValue( newValue, undoOption: UndoOption.Skip );
+				InternalSetValue( newValue, undoOption: UndoOption.Skip, interactive: true );
 
 				// An axis that really moved starts building up again from zero; one still held
 				// back by rounding keeps growing until it crosses a rounding step.
