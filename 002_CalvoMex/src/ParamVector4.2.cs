@@ -633,7 +633,7 @@ namespace CalvoMex
                     wChange += CalcChange(_wAdjustValue);
                     newValue.w += wChange;
                 }
-                InternalSetValue(newValue, true, Controllable.UndoOption.Skip);
+                InternalSetValue(newValue, true, Controllable.UndoOption.Skip, true);
                 // Once the rounded _value has moved, reset the accumulated change, to prevent flying off
                 if (_value.x != prevValue.x)
                 {
