@@ -69,6 +69,7 @@ namespace CalvoMex
         protected override void DoInternal()
         {
             ValidateParam();
+            if (_paramVector4 == null) return;
 
             // The override state is restored before the value is written.
             if (_param.IsOverrideType)
@@ -82,6 +83,7 @@ namespace CalvoMex
         protected override void UndoInternal()
         {
             ValidateParam();
+            if (_paramVector4 == null) return;
 
             if (_param.IsOverrideType)
             {
@@ -94,6 +96,7 @@ namespace CalvoMex
         public override void Interpolate(float t)
         {
             ValidateParam();
+            if (_paramVector4 == null) return;
             // Vector4.Lerp clamps t to 0..1. For example, begin (0,0,0,0), end (2,4,0,0) and t =
             // 0.25 give (0.5,1,0,0). The override state is left unchanged.
             _paramVector4.Value = Vector4.Lerp(beginValue, endValue, t);
