@@ -382,9 +382,12 @@ namespace CalvoMex
 
 					if( _putOnManagerStack )
 					{
-						// Adds even when the component is disabled, so toggling this on a disabled
-						// manager puts it on the stack and OnEnable later adds it again.
-						stack.AddLast( this );
+						// Adds only while the component is active and enabled; otherwise OnEnable
+						// adds it later.
+						if( isActiveAndEnabled )
+						{
+							stack.AddLast( this );
+						}
 					}
 					else
 					{
