@@ -205,13 +205,14 @@ namespace CalvoMex
 
         protected bool _putOnManagerStack = true;
         /// <summary>
-        /// Changing this adds or removes the manager on the stack at once.
+        /// While enabled, changing this adds or removes the manager on the stack at once.
         /// </summary>
         public virtual bool PutOnManagerStack {
             get { return _putOnManagerStack; }
             set {
                 if (_putOnManagerStack != value) {
                     _putOnManagerStack = value;
+                    if (!isActiveAndEnabled) return;
                     if (_putOnManagerStack)
                         stack.AddLast(this);
                     else
