@@ -40,8 +40,8 @@ namespace UltimateSkin
             }
             else
             {
-                // Vertices with no bones are copied without uniformScale, as in the array routine.
-                outPositions[v] = startingPositions[v];
+                // Vertices with no bones are scaled, as in the array routine.
+                outPositions[v] = startingPositions[v] * uniformScale;
             }
         }
     }
@@ -81,7 +81,7 @@ namespace UltimateSkin
             }
             else
             {
-                outPositions[v] = startingPositions[v];
+                outPositions[v] = startingPositions[v] * uniformScale;
                 outNormals[v] = startingNormals[v];
             }
         }
@@ -167,7 +167,7 @@ namespace UltimateSkin
             }
             else
             {
-                data.position = startingPositions[v];
+                data.position = startingPositions[v] * uniformScale;
             }
             outData[v] = data;
         }
@@ -215,7 +215,7 @@ namespace UltimateSkin
             }
             else
             {
-                data.position = startingPositions[v];
+                data.position = startingPositions[v] * uniformScale;
             }
             outData[v] = data;
         }

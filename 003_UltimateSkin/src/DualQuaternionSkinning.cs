@@ -140,8 +140,8 @@ namespace UltimateSkin
                     outVertices[v].y = dqty;
                     outVertices[v].z = dqtz;
 
-                    // Only skinned vertices extend the bounds. Vertices with no bones are copied
-                    // through and are left out of the box.
+                    // Only skinned vertices extend the bounds. Vertices with no bones are left out
+                    // of the box.
                     if (dqtx < xMin)
                     {
                         xMin = dqtx;
@@ -169,10 +169,9 @@ namespace UltimateSkin
                 }
                 else
                 {
-                    // Vertices with no bones are copied without uniformScale. In
-                    // DualQuaternionSkinningPositionNormalTangent the same branch scales them, so
-                    // the two methods can place such vertices differently when the scale is not 1.
-                    outVertices[v] = startingVertices[v];
+                    // Vertices with no bones are scaled by uniformScale, as in the other variants,
+                    // so they stay in the same scaled space as the skinned ones.
+                    outVertices[v] = startingVertices[v] * uniformScale;
                 }
             }
             Vector3 boundsCenter;
@@ -329,7 +328,7 @@ namespace UltimateSkin
                 }
                 else
                 {
-                    outVertices[v] = startingVertices[v];
+                    outVertices[v] = startingVertices[v] * uniformScale;
                     outNormals[v] = startingNormals[v];
                 }
             }
@@ -488,7 +487,7 @@ namespace UltimateSkin
                 }
                 else
                 {
-                    // Unlike the other two variants, vertices with no bones are scaled here, so
+                    // As in the other two variants, vertices with no bones are scaled here, so
                     // they stay in the same scaled space as the skinned ones.
                     outVertices[v] = startingVertices[v] * uniformScale;
                     outNormals[v] = startingNormals[v];
