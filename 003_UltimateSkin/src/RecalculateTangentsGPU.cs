@@ -177,10 +177,10 @@ namespace UltimateSkin
             
             var quadCount = quads.Length / 4;
             
-            // Only quadCount * 4 indices are allocated. SetData copies the whole array, so a quads
-            // length that is not a multiple of 4 overflows this buffer.
+            // Only quadCount * 4 indices are allocated, and only that many are copied, so any
+            // leftover indices in quads are ignored.
             _quadsBuffer = new ComputeBuffer(quadCount * 4, sizeof(int));
-            _quadsBuffer.SetData(quads);
+            _quadsBuffer.SetData(quads, 0, 0, quadCount * 4);
          
             _vertQuadsBuffer = new ComputeBuffer(vertQuads.Length, sizeof(int));
             _vertQuadsBuffer.SetData(vertQuads);
@@ -206,7 +206,7 @@ namespace UltimateSkin
             var triangleCount = tris.Length / 3;
             
             _trianglesBuffer = new ComputeBuffer(triangleCount * 3, sizeof(int));
-            _trianglesBuffer.SetData(tris);
+            _trianglesBuffer.SetData(tris, 0, 0, triangleCount * 3);
          
             _vertTrianglesBuffer = new ComputeBuffer(vertTriangles.Length, sizeof(int));
             _vertTrianglesBuffer.SetData(vertTriangles);

@@ -147,6 +147,25 @@ namespace UnityEngine
 			this.data = (Array)data.Clone();
 		}
 
+		public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
+		{
+			if (data == null)
+			{
+				throw new ArgumentNullException(nameof(data));
+			}
+			if (released)
+			{
+				throw new InvalidOperationException("the buffer is released");
+			}
+			if (managedBufferStartIndex < 0 || computeBufferStartIndex < 0 || count < 0
+				|| managedBufferStartIndex + count > data.Length || computeBufferStartIndex + count > this.count)
+			{
+				throw new ArgumentOutOfRangeException(nameof(count), "the range is outside the data or the buffer");
+			}
+			this.data ??= Array.CreateInstance(data.GetType().GetElementType(), this.count);
+			Array.Copy(data, managedBufferStartIndex, this.data, computeBufferStartIndex, count);
+		}
+
 		public void Release()
 		{
 			if (released)
