@@ -834,6 +834,7 @@ namespace CalvoMex
         protected virtual void SyncGlobalSelected()
         {
             UIUtils.SetIndicatorsValue(globalSelectedIndicators, _globalSelected);
+            UIUtils.SetTogglesValueWithoutNotify(_globalSelectedToggles, _globalSelected);
         }
         public virtual void RegisterGlobalSelectedIndicator(RectTransform indicator)
         {
@@ -969,6 +970,7 @@ namespace CalvoMex
         protected virtual void SyncSelected()
         {
             UIUtils.SetIndicatorsValue(selectedIndicators, _selected);
+            UIUtils.SetTogglesValueWithoutNotify(_selectedToggles, _selected);
         }
         public virtual void RegisterSelectedIndicator(RectTransform indicator)
         {

@@ -336,10 +336,13 @@ namespace CalvoMex
         public UnityEvent<ControllablesSetFilter> OnDeselect { get => _onDeselect; }
 
         /// <summary>
-        /// As with the global flag, only indicators are refreshed on a change, not registered
-        /// toggles.
+        /// As with the global flag, indicators and registered toggles are refreshed on a change.
         /// </summary>
-        protected virtual void SyncSelected() => UIUtils.SetIndicatorsValue(selectedIndicators, _selected);
+        protected virtual void SyncSelected()
+        {
+            UIUtils.SetIndicatorsValue(selectedIndicators, _selected);
+            UIUtils.SetTogglesValueWithoutNotify(_selectedToggles, _selected);
+        }
 
         // Register/Deregister
 

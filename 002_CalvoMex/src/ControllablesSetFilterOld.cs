@@ -137,7 +137,7 @@ namespace CalvoMex
         }
         public UnityEvent<ControllablesSetFilterOld> OnGlobalSelect { get { return _onGlobalSelect; } }
         public UnityEvent<ControllablesSetFilterOld> OnGlobalDeselect { get { return _onGlobalDeselect; } }
-        protected virtual void SyncGlobalSelected() { UIUtils.SetIndicatorsValue(globalSelectedIndicators, _globalSelected); }
+        protected virtual void SyncGlobalSelected() { UIUtils.SetIndicatorsValue(globalSelectedIndicators, _globalSelected); UIUtils.SetTogglesValueWithoutNotify(_globalSelectedToggles, _globalSelected); }
         public virtual void RegisterGlobalSelectedIndicator(RectTransform indicator)
         {
             UIUtils.RegisterIndicator(ref globalSelectedIndicators, indicator, _globalSelected);
@@ -182,7 +182,7 @@ namespace CalvoMex
         }
         public UnityEvent<ControllablesSetFilterOld> OnSelect { get { return _onSelect; } }
         public UnityEvent<ControllablesSetFilterOld> OnDeselect { get { return _onDeselect; } }
-        protected virtual void SyncSelected() { UIUtils.SetIndicatorsValue(selectedIndicators, _selected); }
+        protected virtual void SyncSelected() { UIUtils.SetIndicatorsValue(selectedIndicators, _selected); UIUtils.SetTogglesValueWithoutNotify(_selectedToggles, _selected); }
         public virtual void RegisterSelectedIndicator(RectTransform indicator)
         {
             UIUtils.RegisterIndicator(ref selectedIndicators, indicator,  _selected);
@@ -308,6 +308,8 @@ namespace CalvoMex
         /// </summary>
         public virtual void Dispose()
         {
+            if (ReferenceEquals(_globalSelectedControllablesSetFilter, this))
+                GlobalSelected = false;
             ControllablesSet.OnControllablesChanged.RemoveListener(OnControllablesSetChanged);
             ControllablesSet.OnDisposed.RemoveListener(OnControllablesSetDisposed);
             _onDisposed.Invoke(this);
