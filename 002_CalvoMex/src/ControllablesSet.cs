@@ -1675,6 +1675,8 @@ namespace CalvoMex
             _controllables.Clear();
             _controllablesList.Clear();
             _altGroupControllables.Clear();
+            totalParamCount = 0;
+            totalActionCount = 0;
             // Existing groups are emptied but kept, so groups still in use keep their identity.
             // Groups left empty are removed by CleanEmptyGroups at the end.
             foreach (var group in _controllablesSetGroups)
