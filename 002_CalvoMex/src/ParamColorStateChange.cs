@@ -88,6 +88,7 @@ namespace CalvoMex
 		protected override void DoInternal()
 		{
 			ValidateParam();
+			if(_paramColor == null) return;
 			// The override flag is set before the colour, so the colour is assigned with the
 			// matching override state.
 			if(_param.IsOverrideType)
@@ -98,6 +99,7 @@ namespace CalvoMex
 		protected override void UndoInternal()
 		{
 			ValidateParam();
+			if(_paramColor == null) return;
 			if(_param.IsOverrideType)
 				_param.OverrideEnabled = beginOverrideEnabled;
 			_paramColor.Value = beginValue;
@@ -110,6 +112,7 @@ namespace CalvoMex
 		public override void Interpolate(float t)
 		{
 			ValidateParam();
+			if(_paramColor == null) return;
 			_paramColor.Value = Color.Lerp(beginValue, endValue, t);
 		}
 

@@ -27,8 +27,7 @@ namespace CalvoMex
                 _param = ControllablesSetContainer.FindControllableAtPath(_paramPath) as Param;
                 if (_param == null)
                 {
-                    // Only an error is logged; the calls after ValidateParam go on to use the
-                    // parameter anyway.
+                    // Only an error is logged, and the calls after ValidateParam change nothing.
                     Debug.LogError("ParamStateChange: ValidateParam: Param not found at path " + _paramPath);
                 }
             }
@@ -71,6 +70,7 @@ namespace CalvoMex
         protected override void DoInternal()
         {
             ValidateParam();
+            if (_paramInt == null) return;
             // The override flag is applied before the value, so the value is written with the
             // recorded override state.
             if (_param.IsOverrideType)
@@ -83,6 +83,7 @@ namespace CalvoMex
         protected override void UndoInternal()
         {
             ValidateParam();
+            if (_paramInt == null) return;
             if (_param.IsOverrideType)
             {
                 _param.OverrideEnabled = beginOverrideEnabled;
@@ -97,6 +98,7 @@ namespace CalvoMex
         public override void Interpolate(float t)
         {
             ValidateParam();
+            if (_paramInt == null) return;
             _paramInt.Value = Mathf.RoundToInt(Mathf.Lerp(beginValue, endValue, t));
         }
     }

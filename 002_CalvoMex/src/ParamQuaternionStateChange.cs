@@ -108,6 +108,7 @@ namespace CalvoMex
         protected override void DoInternal()
         {
             ValidateParam();
+            if (_paramQuaternion == null) return;
 
             // The override flag is restored before the value, so the value is assigned with the
             // flag already in its target state.
@@ -123,6 +124,7 @@ namespace CalvoMex
         protected override void UndoInternal()
         {
             ValidateParam();
+            if (_paramQuaternion == null) return;
 
             if (_param.IsOverrideType)
             {
@@ -136,6 +138,7 @@ namespace CalvoMex
         public override void Interpolate(float t)
         {
             ValidateParam();
+            if (_paramQuaternion == null) return;
             // Quaternion.Lerp clamps t to 0..1 and normalizes the result; the override flag is
             // left untouched.
             _paramQuaternion.Value = Quaternion.Lerp(beginValue, endValue, t);

@@ -24,7 +24,7 @@ namespace CalvoMex
         protected virtual void ValidateParam()
         {
             // A null _param is not looked up again, and a failed lookup leaves _param null. Do and
-            // Undo then throw on the next line.
+            // Undo then change nothing.
             if (_param != null && _param.WasDisposed)
             {
                 _param = ControllablesSetContainer.FindControllableAtPath(_paramPath) as Param;
@@ -55,6 +55,7 @@ namespace CalvoMex
         protected override void DoInternal()
         {
             ValidateParam();
+            if (_param == null) return;
 
             if (_param.IsOverrideType)
             {
@@ -65,6 +66,7 @@ namespace CalvoMex
         protected override void UndoInternal()
         {
             ValidateParam();
+            if (_param == null) return;
 
             if (_param.IsOverrideType)
             {

@@ -153,6 +153,7 @@ namespace CalvoMex
         protected override void DoInternal()
         {
             ValidateParam();
+            if (_paramString == null) return;
 
             // The override flag is applied before the value, so listeners triggered by the value
             // set already see the matching flag.
@@ -170,6 +171,7 @@ namespace CalvoMex
         {
             // Same order as DoInternal, restoring the begin snapshot instead.
             ValidateParam();
+            if (_paramString == null) return;
 
             if (_param.IsOverrideType)
             {

@@ -79,6 +79,7 @@ namespace CalvoMex
 		protected override void DoInternal()
 			{
 			ValidateParam();
+			if ( _paramVector2 == null ) return;
 			if ( _param.IsOverrideType ) _param.OverrideEnabled = endOverrideEnabled;
 			_paramVector2.Value = endValue;
 			}
@@ -86,6 +87,7 @@ namespace CalvoMex
 		protected override void UndoInternal()
 			{
 			ValidateParam();
+			if ( _paramVector2 == null ) return;
 			if ( _param.IsOverrideType ) _param.OverrideEnabled = beginOverrideEnabled;
 			_paramVector2.Value = beginValue;
 			}
@@ -97,6 +99,7 @@ namespace CalvoMex
 		public override void Interpolate( float t )
 			{
 			ValidateParam();
+			if ( _paramVector2 == null ) return;
 			_paramVector2.Value = Vector2.Lerp( beginValue, endValue, t );
 			}
 		}

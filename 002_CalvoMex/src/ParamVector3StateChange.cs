@@ -78,6 +78,7 @@ namespace CalvoMex
 		protected override void DoInternal()
 			{
 			ValidateParam();
+			if ( _paramVector3 == null ) return;
 			if ( _param.IsOverrideType ) _param.OverrideEnabled = endOverrideEnabled;
 			_paramVector3.Value = endValue;
 			}
@@ -85,6 +86,7 @@ namespace CalvoMex
 		protected override void UndoInternal()
 			{
 			ValidateParam();
+			if ( _paramVector3 == null ) return;
 			if ( _param.IsOverrideType ) _param.OverrideEnabled = beginOverrideEnabled;
 			_paramVector3.Value = beginValue;
 			}
@@ -96,6 +98,7 @@ namespace CalvoMex
 		public override void Interpolate( float t )
 			{
 			ValidateParam();
+			if ( _paramVector3 == null ) return;
 			_paramVector3.Value = Vector3.Lerp( beginValue, endValue, t );
 			}
 		}
