@@ -672,7 +672,7 @@ namespace CalvoMex
                 }
                 // Per-frame changes skip undo, so a whole drag becomes the single step registered
                 // when the pointer is released.
-                InternalSetValue(newValue, undoOption: UndoOption.Skip);
+                InternalSetValue(newValue, undoOption: UndoOption.Skip, interactive: true);
                 // A component whose stored value moved has used up its accumulated change, so that
                 // change restarts from zero. A component that was rounded back, or held by Locked,
                 // keeps accumulating.
