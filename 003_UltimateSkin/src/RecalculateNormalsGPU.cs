@@ -67,7 +67,8 @@ namespace UltimateSkin
 
 
         /// <summary>
-        /// The quads array holds 4 vertex indices per face and the tris array holds 3. The vert*
+        /// The quads array holds 4 vertex indices per face and the tris array holds 3; leftover
+        /// indices are ignored, as in RecalculateTangentsGPU. The vert*
         /// arrays are per-vertex adjacency lists: a start index and a count select a run in
         /// vertQuads or vertTriangles. The offsets arrays are uploaded only when angle weighting is
         /// on.
@@ -153,7 +154,7 @@ namespace UltimateSkin
                 {
                     _hasQuads = true;
                     _quadsBuffer = new ComputeBuffer(numQuads * 4, sizeof(int));
-                    _quadsBuffer.SetData(quads);
+                    _quadsBuffer.SetData(quads, 0, 0, numQuads * 4);
 
                     // This holds one float3 per quad, 12 bytes each. It is filled by the surface
                     // pass and read by the vertex pass.
@@ -184,7 +185,7 @@ namespace UltimateSkin
                 {
                     _hasTriangles = true;
                     _trianglesBuffer = new ComputeBuffer(numTriangles * 3, sizeof(int));
-                    _trianglesBuffer.SetData(tris);
+                    _trianglesBuffer.SetData(tris, 0, 0, numTriangles * 3);
 
                     _triNormalsBuffer = new ComputeBuffer(numTriangles, 3 * sizeof(float));
                     
