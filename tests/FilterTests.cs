@@ -103,13 +103,20 @@ public class FilterTests
 		a.OnGlobalDeselect.AddListener(f => events.Add("A off"));
 		b.OnGlobalSelect.AddListener(f => events.Add("B on"));
 		ControllablesSetFilter.OnGlobalSelectControllablesSetFilter.AddListener(f => events.Add(f?.DisplayName ?? "none"));
+		var toggle = new GameObject("A selected").AddComponent<Toggle>();
+		a.RegisterGlobalSelectedToggle(toggle);
 		a.GlobalSelect();
+		Assert.True(toggle.isOn);
 		b.ToggleGlobalSelect();
 		Assert.False(a.GlobalSelected);
+		Assert.False(toggle.isOn);
 		Assert.Same(b, ControllablesSetFilter.GlobalSelectedControllablesSetFilter);
 		b.GlobalDeselect();
 		Assert.Null(ControllablesSetFilter.GlobalSelectedControllablesSetFilter);
-		Assert.Equal(new[] { "A", "B on", "A off", "B", "none" }, events);
+		a.GlobalSelect();
+		a.Dispose(); // a disposed filter gives the selection up
+		Assert.Null(ControllablesSetFilter.GlobalSelectedControllablesSetFilter);
+		Assert.Equal(new[] { "A", "B on", "A off", "B", "none", "A", "A off", "none" }, events);
 		ControllablesSetFilter.OnGlobalSelectControllablesSetFilter.RemoveAllListeners();
 	}
 
@@ -130,6 +137,9 @@ public class FilterTests
 		Assert.False(a.GlobalSelected);
 		Assert.Same(b, ControllablesSetFilterOld.GlobalSelectedControllablesSetFilter);
 		b.GlobalDeselect();
+		Assert.Null(ControllablesSetFilterOld.GlobalSelectedControllablesSetFilter);
+		a.GlobalSelect();
+		a.Dispose();
 		Assert.Null(ControllablesSetFilterOld.GlobalSelectedControllablesSetFilter);
 	}
 

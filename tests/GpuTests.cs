@@ -175,8 +175,9 @@ public class GpuTests
 	{
 		var m = new Mesh(withQuads, withTris);
 		var map = Enumerable.Range(0, mappings).Select(i => new Structs.VertexMap { fromVert = i, toVert = i + 300 }).ToArray();
-		var gpu = new RecalculateNormalsGPU(m.quads, m.q.faces, m.q.corners, m.q.starts, m.q.counts,
-			m.tris, m.t.faces, m.t.corners, m.t.starts, m.t.counts, map, weighted);
+		// A leftover index after the last whole face is left out.
+		var gpu = new RecalculateNormalsGPU(m.quads.Append(0).ToArray(), m.q.faces, m.q.corners, m.q.starts, m.q.counts,
+			m.tris.Append(0).ToArray(), m.t.faces, m.t.corners, m.t.starts, m.t.counts, map, weighted);
 		int nq = m.quads.Length / 4, nt = m.tris.Length / 3;
 		AssertBuffers(gpu, m, weighted, mappings > 0, ("_quadNormalsBuffer", nq, 12), ("_triNormalsBuffer", nt, 12),
 			("_quadAnglesBuffer", weighted ? nq * 4 : 0, 4), ("_triangleAnglesBuffer", weighted ? nt * 3 : 0, 4));
@@ -209,8 +210,8 @@ public class GpuTests
 	public void TangentsDispatchSurfaceThenVertex(bool withQuads, bool withTris)
 	{
 		var m = new Mesh(withQuads, withTris);
-		var gpu = new RecalculateTangentsGPU(m.quads, m.q.faces, m.q.starts, m.q.counts,
-			m.tris, m.t.faces, m.t.starts, m.t.counts, new Vector2[m.verts]);
+		var gpu = new RecalculateTangentsGPU(m.quads.Append(0).ToArray(), m.q.faces, m.q.starts, m.q.counts,
+			m.tris.Append(0).ToArray(), m.t.faces, m.t.starts, m.t.counts, new Vector2[m.verts]); // leftover indices are left out
 		int nq = m.quads.Length / 4, nt = m.tris.Length / 3;
 		AssertBuffers(gpu, m, false, false, ("_quadTangentDirsBuffer", nq, 24), ("_triangleTangentDirsBuffer", nt, 24));
 		Assert.Equal(8, ((ComputeBuffer)Field(gpu, "_uvBuffer")).stride);

@@ -158,6 +158,8 @@ public class ParamTests
 		Assert.Equal(1f, s.f.Value);
 		s.angle.Value = 270f;
 		Assert.Equal(-90f, s.angle.Value);
+		s.angle.Value = 1e10f; // too large for a turn of 360 to change the float
+		Assert.Equal(-80f, s.angle.Value);
 		s.angle.Constrained = true; s.angle.Min = 0f;
 		Assert.Equal(0f, s.angle.Value);
 		s.v2.Value = new Vector2(1.0004f, 2.0006f); s.v3.Value = new Vector3(0.0005f, 1f, 1f);
@@ -284,6 +286,8 @@ public class ParamTests
 		s.f.Value = 0.2f;
 		((Action)s.GetControllableAtPath("Active/RefreshActiveParams")).Trigger();
 		Assert.Contains(s.f, active.GetControllables());
+		var kept = active.GetControllables().ToList(); // every refresh rebuilds the group and counts it anew
+		Assert.Equal((kept.OfType<Param>().Count(), kept.OfType<Action>().Count()), (active.GetTotalParamCount(), active.GetTotalActionCount()));
 		Assert.Null(scene.movement.GetGroupAtPath("Active")); // only a set that asks for it
 	}
 
@@ -308,6 +312,8 @@ public class ParamTests
 		Assert.Null(ControllablesSetContainer.FindControllablesSetAtPath("Scene/Nowhere/Params"));
 		Assert.Null(ControllablesSetContainer.FindControllableAtPath("Other/Player/Movement/speed"));
 		Assert.Null(orgContainer.DeleteAction);
+		// With no physics object below it, a container's enabled param is a plain one.
+		Assert.IsType<ParamBool>(ControllablesSetContainer.FindControllableAtPath("Scene/Player/enabled"));
 	}
 
 	[Fact]

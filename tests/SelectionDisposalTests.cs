@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using CalvoMex;
+using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
@@ -33,17 +34,25 @@ public class SelectionDisposalTests
 		speed.OnGlobalDeselect.AddListener(Log<Controllable>("speed off"));
 		Controllable.OnGlobalSelectControllableNonInteractive.AddListener(c => log.Add("plain " + c?.Id));
 		Controllable.OnGlobalSelectControllableInteractive.AddListener(c => log.Add("user " + c?.Id));
+		var (globalToggle, toggle) = (new GameObject("global").AddComponent<Toggle>(), new GameObject("local").AddComponent<Toggle>());
+		speed.RegisterGlobalSelectedToggle(globalToggle);
+		speed.RegisterSelectedToggle(toggle);
 		speed.GlobalSelect();
+		speed.GlobalSelect(); // selecting again tells the listeners again, as the same kind of select
+		Assert.True(globalToggle.isOn);
 		canJump.GlobalSelectInteractive();
 		Assert.False(speed.GlobalSelected);
+		Assert.False(globalToggle.isOn);
 		Assert.Same(canJump, Controllable.GlobalSelectedControllable);
 		canJump.GlobalDeselect();
 		Assert.Null(Controllable.GlobalSelectedControllable);
 		speed.OnSelect.AddListener(Log<Controllable>("select"));
 		speed.OnDeselect.AddListener(Log<Controllable>("deselect"));
 		speed.Select();
+		Assert.True(toggle.isOn);
 		speed.ToggleSelect();
-		Assert.Equal(new[] { "speed on", "plain speed", "speed off", "user canJump", "plain ", "select", "deselect" }, log);
+		Assert.False(toggle.isOn);
+		Assert.Equal(new[] { "speed on", "plain speed", "speed on", "plain speed", "speed off", "user canJump", "plain ", "select", "deselect" }, log);
 		Controllable.OnGlobalSelectControllableNonInteractive.RemoveAllListeners();
 		Controllable.OnGlobalSelectControllableInteractive.RemoveAllListeners();
 	}
@@ -67,7 +76,12 @@ public class SelectionDisposalTests
 		jump.OnSelect.AddListener(Log<ControllablesSet>("select"));
 		button.onClick.Invoke();
 		Assert.True(jump.Selected);
-		Assert.Equal(new[] { "movement off", "user Jump", "user ", "select" }, log);
+		var globalButton = Scene.Child(scene.system, "Select").AddComponent<Button>();
+		jump.RegisterGlobalSelectButton(globalButton);
+		globalButton.onClick.Invoke();
+		Assert.Same(jump, ControllablesSet.GlobalSelectedControllablesSet);
+		Assert.False(UndoManager.IsCapturing); // selecting is not undone, so the click leaves no capture open
+		Assert.Equal(new[] { "movement off", "user Jump", "user ", "select", "user Jump" }, log);
 		ControllablesSet.OnGlobalSelectControllablesSetInteractive.RemoveAllListeners();
 	}
 

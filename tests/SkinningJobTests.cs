@@ -92,6 +92,8 @@ public class SkinningJobTests
     {
         SkinningMesh m = new SkinningMesh(unskinned: true);
         var expected = ArrayRoutine(m, dqs, sN, mN, sT, mT);
+        // Dual quaternion skinning scales the vertex with no bones too, so it stays with the rest.
+        if (dqs) Assert.Equal(m.positions[4] * Scale, expected.p[4]);
 
         var job = Direct(m, dqs, sN, mN, sT, mT, 0);
         var jobs = Direct(m, dqs, sN, mN, sT, mT, Batch);

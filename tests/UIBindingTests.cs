@@ -356,6 +356,8 @@ public class UIBindingTests
 		chooser.SetChoices(new List<string> { "c", "x" });
 		Assert.Equal("c,x", options());
 		Assert.Equal(0, dropdown.value);
+		chooser.SetChoices(new List<string> { "x", "y", "x" }); // a repeated choice is skipped
+		Assert.Equal(("x,y", "x"), (options(), chooser.Value));
 	}
 
 	[Theory, InlineData("set"), InlineData("group"), InlineData("container")]

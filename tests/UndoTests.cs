@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CalvoMex;
 using TMPro;
+using UltimateUtilities;
 using UnityEngine;
 using Xunit;
 
@@ -167,6 +168,18 @@ public class UndoTests
 			(() => set.frozen.ValueInteractive = true, () => Assert.False(set.frozen.Value)),
 			(() => set.mass.ValueInteractive = 2f, () => Assert.Equal(1f, set.mass.Value)),
 			(() => set.push.ValueInteractive = 0.5f, () => { }),
+			// A click on the track is one change: Unity's slider moves first, then tells of the pointer.
+			(() =>
+			{
+				var track = new GameObject("Push").AddComponent<SnapbackSlider>();
+				set.push.RegisterValueSlider(track);
+				int begun = 0;
+				set.push.OnBeginInteractiveValueChange.AddListener(p => begun++);
+				track.value = -0.5f;
+				track.OnPointerDown(null);
+				track.OnPointerUp(null);
+				Assert.Equal(1, begun);
+			}, () => { }),
 			(() => set.shake.TriggerInteractive(), () => Assert.Equal(1f, set.mass.Value)),
 			(() => GlobalPhysicsUndoManager.InstantChange(scene.playerContainer, new ParamFloatStateChange(set.mass, 7f, 1f)), () => Assert.Equal(7f, set.mass.Value)),
 		};
@@ -234,6 +247,39 @@ public class UndoTests
 		try { mass.ValueInteractive = 1.6f; }
 		finally { GlobalPhysicsUndoManager.Enabled = true; }
 		Assert.Equal((1, 0), (interactive, nonInteractive));
+	}
+
+	[Fact]
+	public void UndoOfParamsThatAreGoneChangesNothingAndGoesOn()
+	{
+		using var scene = new TestScene();
+		var set = AddSet(scene);
+		scene.movement.speed.ValueInteractive = 2f;
+		set.text.ValueInteractive = "b";
+		set.color.ValueInteractive = new Color(1, 0, 0, 1);
+		set.position.ValueInteractive = new Vector3(1, 2, 3);
+		set.rotation.ValueInteractive = new Quaternion(0, 0.6f, 0, 0.8f);
+		set.toggle.OverrideEnabledInteractive = true;
+		set.mass.ValueInteractive = 3f;
+		UnityEngine.Object.Destroy(set.gameObject);
+		scene.AdvanceFrames(1);
+		for (int i = 0; i < 6; i++) UndoManager.Undo();
+		Assert.Equal(2f, scene.movement.speed.Value);
+		UndoManager.Undo();
+		Assert.Equal(1f, scene.movement.speed.Value);
+	}
+
+	[Fact]
+	public void DisabledManagerTakesNoStepsWhateverItsStackFlagDid()
+	{
+		using var scene = new TestScene();
+		scene.undo.SetActive(false);
+		scene.undoManager.PutOnManagerStack = false;
+		scene.undoManager.PutOnManagerStack = true;
+		scene.undo.SetActive(true);
+		scene.undo.SetActive(false);
+		scene.movement.speed.ValueInteractive = 2f;
+		Assert.Equal(0, scene.undoManager.UndoStateChangesCount);
 	}
 
 	[Fact]
