@@ -834,6 +834,7 @@ namespace CalvoMex
         protected virtual void SyncGlobalSelected()
         {
             UIUtils.SetIndicatorsValue(globalSelectedIndicators, _globalSelected);
+            UIUtils.SetTogglesValueWithoutNotify(_globalSelectedToggles, _globalSelected);
         }
         public virtual void RegisterGlobalSelectedIndicator(RectTransform indicator)
         {
@@ -858,7 +859,7 @@ namespace CalvoMex
             {
                 _onGlobalSelect.Invoke(this);
                 _onGlobalSelectControllable.Invoke(this);
-                _onGlobalSelectControllableInteractive.Invoke(this);
+                _onGlobalSelectControllableNonInteractive.Invoke(this);
             }
         }
         public virtual void GlobalSelectInteractive()
@@ -969,6 +970,7 @@ namespace CalvoMex
         protected virtual void SyncSelected()
         {
             UIUtils.SetIndicatorsValue(selectedIndicators, _selected);
+            UIUtils.SetTogglesValueWithoutNotify(_selectedToggles, _selected);
         }
         public virtual void RegisterSelectedIndicator(RectTransform indicator)
         {
