@@ -27,7 +27,7 @@ namespace CalvoMex
 		/// <summary>
 		/// The bounds are wrapped into -180..180 but not ordered, so Min can end up above Max.
 		/// </summary>
-		public override int ValueType => 25;
+		public override int ValueType => ValueTypeAngle;
 
 		public override float DefaultValue
 		{

@@ -43,7 +43,7 @@ namespace CalvoMex
 
 		#region Methods overriden from Param
 
-		public override int ValueType => 30;
+		public override int ValueType => ValueTypeBool;
 
 		public override StateChange GetInstantStateChange()
 		{

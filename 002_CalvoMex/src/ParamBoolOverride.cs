@@ -9,7 +9,7 @@ namespace CalvoMex
 	/// </summary>
 	public class ParamBoolOverride : ParamBool
 	{
-		public override int ValueType => 31;
+		public override int ValueType => ValueTypeBoolOverride;
 
 		#region Constructors and Initialization
 

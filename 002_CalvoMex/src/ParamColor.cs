@@ -34,7 +34,7 @@ namespace CalvoMex
 
         protected ParamColorStateChange _stateChange;
 
-        public override int ValueType => 90;
+        public override int ValueType => ValueTypeColor;
 
         /// <summary>
         /// Begin and end are both the current colour, so this records a state without describing a
@@ -429,7 +429,7 @@ namespace CalvoMex
     /// </summary>
     public class ParamColorOverride : ParamColor
     {
-        public override int ValueType => 91;
+        public override int ValueType => ValueTypeColorOverride;
 
         protected override void Init()
         {

@@ -28,7 +28,7 @@ namespace CalvoMex
         protected bool _inputFieldsInteractable = true;
         protected bool _browseButtonsAlwaysInteractable = true;
 
-        public override int ValueType => 100;
+        public override int ValueType => ValueTypeFilePath;
 
         public virtual string BasePath => _basePath;
 

@@ -13,7 +13,7 @@ namespace CalvoMex
     public class ParamFloat : Param
     {
         #region  Properties
-        public override int ValueType => 20;
+        public override int ValueType => ValueTypeFloat;
         #endregion
 
         public override StateChange GetInstantStateChange() { return new ParamFloatStateChange(this, _value, _value); }

@@ -97,7 +97,7 @@ namespace CalvoMex
         {
             get
             {
-                return 26;
+                return ValueTypeFloatAdjuster;
             }
         }
 

@@ -20,7 +20,7 @@ namespace CalvoMex
         /// Type code for this variant; it must differ from the codes of other parameter value
         /// types.
         /// </summary>
-        public override int ValueType => 21;
+        public override int ValueType => ValueTypeFloatOverride;
 
         protected override void Init()
         {

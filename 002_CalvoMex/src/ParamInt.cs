@@ -232,7 +232,7 @@ namespace CalvoMex
 
         #region get/set
 
-        public override int ValueType => 10;
+        public override int ValueType => ValueTypeInt;
 
         #endregion get/set
 
@@ -1135,7 +1135,7 @@ namespace CalvoMex
     /// </summary>
     public class ParamIntOverride : ParamInt
     {
-        public override int ValueType => 11;
+        public override int ValueType => ValueTypeIntOverride;
 
         /// <inheritdoc />
         protected override void Init()

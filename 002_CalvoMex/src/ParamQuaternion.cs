@@ -23,7 +23,7 @@ namespace CalvoMex
 		
 		public bool useCustomInteractiveUndo;
 
-        public override int ValueType {get{return 80;}}
+        public override int ValueType {get{return ValueTypeQuaternion;}}
 
         public override StateChange GetInstantStateChange()
         {

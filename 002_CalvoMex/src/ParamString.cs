@@ -24,7 +24,7 @@ namespace CalvoMex
         /// <summary>
         /// Value type enumeration value. (40)
         /// </summary>
-        public override int ValueType => 40;
+        public override int ValueType => ValueTypeString;
 
         /// <summary>
         /// Default value.

@@ -15,7 +15,7 @@ namespace CalvoMex
         /// <summary>
         /// Value type enumeration value. (45)
         /// </summary>
-        public override int ValueType => 45;
+        public override int ValueType => ValueTypeStringChooser;
 
         /// <summary>
         /// Mapping from value (choice string) to index in the choices list.

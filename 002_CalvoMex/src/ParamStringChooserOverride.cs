@@ -11,7 +11,7 @@ namespace CalvoMex
         /// <summary>
         /// Value type enumeration value. (46)
         /// </summary>
-        public override int ValueType => 46;
+        public override int ValueType => ValueTypeStringChooserOverride;
 
         /// <summary>
         /// Adds value chooser to tags.

@@ -11,7 +11,7 @@ namespace CalvoMex
         /// <summary>
         /// Value type enumeration value. (41)
         /// </summary>
-        public override int ValueType => 41;
+        public override int ValueType => ValueTypeStringOverride;
 
         /// <summary>
         /// Set override properties.

@@ -14,7 +14,7 @@ namespace CalvoMex
         /// <summary>
         /// Value type enumeration value. (110)
         /// </summary>
-        public override int ValueType => 110;
+        public override int ValueType => ValueTypeTexture;
 
         /// <summary>
         /// Texture.

@@ -13,7 +13,7 @@ namespace CalvoMex
         /// <summary>
         /// Value type enumeration value. (111)
         /// </summary>
-        public override int ValueType => 111;
+        public override int ValueType => ValueTypeTextureOverride;
 
         /// <summary>
         /// Set override properties.

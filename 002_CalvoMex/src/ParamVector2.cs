@@ -208,7 +208,7 @@ namespace CalvoMex
 
 		#region API
 
-		public override int ValueType => 50;
+		public override int ValueType => ValueTypeVector2;
 
 		/// <summary>
 		/// Gets a duplicate of the current state, to be kept as a reference for undo

@@ -47,7 +47,7 @@ namespace CalvoMex
         protected HashSet<Slider> _valueXAdjustSnapbackSliders, _valueYAdjustSnapbackSliders, _valueZAdjustSnapbackSliders,
             _draggingSliders = new HashSet<Slider>();
 
-        public override int ValueType { get { return 60; } }
+        public override int ValueType { get { return ValueTypeVector3; } }
 
         public override StateChange GetInstantStateChange()
         {

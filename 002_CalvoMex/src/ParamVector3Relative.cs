@@ -14,7 +14,7 @@ namespace CalvoMex
     {
         protected ParamQuaternion quaternionRelative;
 
-        public override int ValueType => 61;
+        public override int ValueType => ValueTypeVector3Relative;
         public ParamQuaternion QuaternionRelative => quaternionRelative;
 
         protected HashSet<Slider> _draggingSlidersRelative = new HashSet<Slider>();

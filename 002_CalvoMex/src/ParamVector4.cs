@@ -18,7 +18,7 @@ namespace CalvoMex
     {
         #region Global Properties
 
-        public override int ValueType => 70;
+        public override int ValueType => ValueTypeVector4;
 
 
         public override StateChange GetInstantStateChange()
