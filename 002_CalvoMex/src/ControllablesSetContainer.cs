@@ -1499,7 +1499,7 @@ namespace CalvoMex
             {
                 foreach (JSONClass jc in ja)
                 {
-                    string uid = (string)jc["uid"];
+                    string uid = jc["uid"];
 
                     ControllablesSetContainer container;
 

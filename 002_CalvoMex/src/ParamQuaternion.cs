@@ -736,7 +736,7 @@ namespace CalvoMex
 		{
             // The slider rests at 0. Any nonzero reading drives this axis every frame, and
             // springing back to 0 stops it.
-            UIUtils.RegisterSlider(ref _valueRotateLocalXSnapbackSliders, (Slider)slider, 0f, -1f, 1f, _interactable, OnValueRotateLocalXSliderValueChanged);
+            UIUtils.RegisterSlider(ref _valueRotateLocalXSnapbackSliders, slider, 0f, -1f, 1f, _interactable, OnValueRotateLocalXSliderValueChanged);
 			slider.onPointerDown.AddListener(OnBeginValueRotateSliderDrag);
 			slider.onPointerUp.AddListener(OnEndValueRotateSliderDrag);
 		}
@@ -804,13 +804,13 @@ namespace CalvoMex
 		protected HashSet<Slider> _valueRotateLocalZSnapbackSliders = null;
 		public virtual void RegisterValueRotateLocalZSlider(SnapbackSlider slider)
 		{
-            UIUtils.RegisterSlider(ref _valueRotateLocalZSnapbackSliders, (Slider)slider, 0f, -1f, 1f, _interactable, OnValueRotateLocalZSliderValueChanged);
+            UIUtils.RegisterSlider(ref _valueRotateLocalZSnapbackSliders, slider, 0f, -1f, 1f, _interactable, OnValueRotateLocalZSliderValueChanged);
 			slider.onPointerDown.AddListener(OnBeginValueRotateSliderDrag);
 			slider.onPointerUp.AddListener(OnEndValueRotateSliderDrag);
 		}
 		public virtual void DeregisterValueRotateLocalZSlider(SnapbackSlider slider)
 		{
-			UIUtils.DeregisterSlider(_valueRotateLocalZSnapbackSliders, (Slider)slider, OnValueRotateLocalZSliderValueChanged);
+			UIUtils.DeregisterSlider(_valueRotateLocalZSnapbackSliders, slider, OnValueRotateLocalZSliderValueChanged);
 			slider.onPointerDown.RemoveListener(OnBeginValueRotateSliderDrag);
 			slider.onPointerUp.RemoveListener(OnEndValueRotateSliderDrag);
 		}

@@ -574,7 +574,7 @@ namespace CalvoMex
             float change = Mathf.Sign(value) * Mathf.Pow(value, 2) * Time.unscaledDeltaTime * 2000f * adjustRate;
             // At precision 0 the divisor would be 1 anyway, so only positive precisions scale the
             // step down.
-            if (_precision > 0) change /= (float)Mathf.Pow(10, _precision);
+            if (_precision > 0) change /= Mathf.Pow(10, _precision);
             return change;
         }
 
