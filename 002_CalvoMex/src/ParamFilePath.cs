@@ -92,8 +92,7 @@ namespace CalvoMex
             {
                 // Only invalid path characters are rejected. Existence and file-name rules are not
                 // checked.
-                char[] ic = System.IO.Path.GetInvalidPathChars();
-                if (value.IndexOfAny(ic) != -1)
+                if (value.IndexOfAny(System.IO.Path.GetInvalidPathChars()) != -1)
                     return false;
             }
             return true;

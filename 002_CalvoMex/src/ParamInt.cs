@@ -409,8 +409,7 @@ namespace CalvoMex
                                 if (UndoManager.IsRecording || UndoManager.IsCapturing &&
                                     UndoManager.IsCapturingParam(this))
                                 {
-                                    ParamIntStateChange s = new ParamIntStateChange(this, _value, targetValue);
-                                    UndoManager.RegisterStateChange(s);
+                                    UndoManager.RegisterStateChange(new ParamIntStateChange(this, _value, targetValue));
                                 }
 
                                 break;
@@ -418,8 +417,7 @@ namespace CalvoMex
                             // Force registers regardless of manager state; Skip matches no case
                             // and records nothing.
                             case UndoOption.Force:
-                                ParamIntStateChange sf = new ParamIntStateChange(this, _value, targetValue);
-                                UndoManager.RegisterStateChange(sf);
+                                UndoManager.RegisterStateChange(new ParamIntStateChange(this, _value, targetValue));
                                 break;
                         }
                     }

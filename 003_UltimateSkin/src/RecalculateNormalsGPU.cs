@@ -222,11 +222,9 @@ namespace UltimateSkin
                             numMappingGroups++;
                         }
                         
-                        var bufferSize = numMappings;
-
                         // The stride of 8 bytes must equal the size of Structs.VertexMap. If it
                         // does not, SetData rejects the array or the kernel misreads the entries.
-                        _mappingBuffer = new ComputeBuffer(bufferSize, 8);
+                        _mappingBuffer = new ComputeBuffer(numMappings, 8);
                         _mappingBuffer.SetData(baseToUVVertexMap);
                     }
                 }
