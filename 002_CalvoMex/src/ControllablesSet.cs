@@ -285,11 +285,11 @@ namespace CalvoMex
             get
             {
                 int result = 0;
-                ControllablesSetContainer scsc = _container;
-                while (scsc != null)
+                ControllablesSetContainer container = _container;
+                while (container != null)
                 {
                     result++;
-                    scsc = scsc.Container;
+                    container = container.Container;
                 }
                 return result;
             }
@@ -384,8 +384,8 @@ namespace CalvoMex
                 // Depth is at least 1 inside this branch, so each level is indented one more
                 // space. Example: container FullPathFormatted "Root" at depth 1 gives "Root/\n
                 // Light".
-                string extraReturnAndSpaces = Depth > 0 ? new string(' ', Depth) : "";
-                _fullPathFormatted = _container.FullPathFormatted + "/\n" + extraReturnAndSpaces + Id;
+                string indentation = Depth > 0 ? new string(' ', Depth) : "";
+                _fullPathFormatted = _container.FullPathFormatted + "/\n" + indentation + Id;
                 _fullPath = _container.FullPath + "/" + Id;
             }
             UIUtils.SetTextsValue(_fullPathTexts, _fullPathFormatted);   // Notify the label controllables

@@ -454,7 +454,7 @@ namespace CalvoMex
         // Internal base function for storing JSON
         protected virtual bool StoreJSONInternal(JSONClass jc, BooleanExpression tagMatchExpression, bool forceStore)
         {
-            bool hadJobForGeneration = false;
+            bool anyParamStored = false;
             // With storeByGroupPath the entry holds the group path such as "Base/A/B", otherwise
             // the Id alone; restore accepts either key.
             if (ControllablesSet != null && ControllablesSet.storeByGroupPath)
@@ -479,18 +479,18 @@ namespace CalvoMex
                             // group.
                             if (paramJC != null)
                             {
-                                hadJobForGeneration = true;
+                                anyParamStored = true;
                                 paramsJC[param.Id] = paramJC;
                             }
                         }
             }
-            return hadJobForGeneration;
+            return anyParamStored;
         }
 
         // Internal base function for storing BSON
         protected virtual bool StoreBSONInternal(BsonDocument bd, BooleanExpression tagMatchExpression, bool forceStore)
         {
-            bool hadJobForGeneration = false;
+            bool anyParamStored = false;
             if (ControllablesSet != null && ControllablesSet.storeByGroupPath)
                 bd["groupPath"] = GroupPath;
             else
@@ -508,24 +508,24 @@ namespace CalvoMex
                             BsonDocument paramBD = param.StoreBSON(tagMatchExpression, forceStore);
                             if (paramBD != null)
                             {
-                                hadJobForGeneration = true;
+                                anyParamStored = true;
                                 paramsBD[param.Id] = paramBD;
                             }
                         }
             }
-            return hadJobForGeneration;
+            return anyParamStored;
         }
 
         // Stores the groups parameters and child groups parameters as a JSONClass. Returns true if any Params needed storage.
         public virtual bool StoreJSON(JSONClass groupsJC, BooleanExpression tagMatchExpression = null, bool forceStore = false)
         {
-            bool hadJobForGeneration = false;
+            bool anyParamStored = false;
             JSONClass groupJC = new JSONClass();
-            hadJobForGeneration = StoreJSONInternal(groupJC, tagMatchExpression, forceStore);
+            anyParamStored = StoreJSONInternal(groupJC, tagMatchExpression, forceStore);
             // The group entry is written only when at least one param produced data, but children
             // are still visited, so an empty parent with a storing child writes only the child's
             // entry.
-            if (hadJobForGeneration)
+            if (anyParamStored)
             {
                 if (ControllablesSet != null && ControllablesSet.storeByGroupPath)
                     groupsJC[GroupPath] = groupJC;
@@ -539,19 +539,19 @@ namespace CalvoMex
                 foreach (var childGroup in _controllablesSetGroups)
                 {
                     if (childGroup.StoreJSON(groupsJC, tagMatchExpression, forceStore))
-                        hadJobForGeneration = true;
+                        anyParamStored = true;
                 }
-            return hadJobForGeneration;
+            return anyParamStored;
         }
 
         // Stores the groups parameters and child groups parameters as a BsonDocument. Returns true if any Params needed storage.
         public virtual bool StoreBSON(BsonDocument groupsBD, BooleanExpression tagMatchExpression = null, bool forceStore = false)
         {
             // Same rules as StoreJSON, written to a BsonDocument.
-            bool hadJobForGeneration = false;
+            bool anyParamStored = false;
             BsonDocument groupBD = new BsonDocument();
-            hadJobForGeneration = StoreBSONInternal(groupBD, tagMatchExpression, forceStore);
-            if (hadJobForGeneration)
+            anyParamStored = StoreBSONInternal(groupBD, tagMatchExpression, forceStore);
+            if (anyParamStored)
             {
                 if (ControllablesSet != null && ControllablesSet.storeByGroupPath)
                     groupsBD[GroupPath] = groupBD;
@@ -563,9 +563,9 @@ namespace CalvoMex
                 foreach (var childGroup in _controllablesSetGroups)
                 {
                     if (childGroup.StoreBSON(groupsBD, tagMatchExpression, forceStore))
-                        hadJobForGeneration = true;
+                        anyParamStored = true;
                 }
-            return hadJobForGeneration;
+            return anyParamStored;
         }
 
         // Restores the Params of the groups and childgroups from the given JSONClass (for use at the default "Normal" restore time only, use Early and Late after all params have been created if nessesarry).
@@ -1255,13 +1255,13 @@ namespace CalvoMex
             }
         }
 
-        public virtual void RegisterAltGroupParam(Param paraam, bool notify = true)
+        public virtual void RegisterAltGroupParam(Param param, bool notify = true)
         {
-            if (!_altGroupControllables.Contains(paraam))
+            if (!_altGroupControllables.Contains(param))
             {
-                _altGroupControllables.Add(paraam);
+                _altGroupControllables.Add(param);
                 totalParamCount++;
-                _controllablesList.Add(paraam);
+                _controllablesList.Add(param);
                 if (notify)
                 {
                     onControllablesChanged.Invoke(this);

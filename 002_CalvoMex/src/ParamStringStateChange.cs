@@ -114,12 +114,12 @@ namespace CalvoMex
         {
             // Read after the value change, because a parameter with controlsPath can move itself;
             // undo and redo can then find it under either path.
-            string fp = _paramString.FullPath;
+            string fullPath = _paramString.FullPath;
 
             // Left null when the path did not move, so ValidateParam has only one path to try.
-            if (fp != _paramPath)
+            if (fullPath != _paramPath)
             {
-                _paramPathAlt = fp;
+                _paramPathAlt = fullPath;
             }
         }
 

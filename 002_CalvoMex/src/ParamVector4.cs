@@ -47,14 +47,14 @@ namespace CalvoMex
             var bd = base.InternalStoreBSON();
             // The floats are stored as doubles, and the float to double to float round trip on
             // restore is exact.
-            var valueClass = new BsonArray
+            var valueArray = new BsonArray
             {
                 _value.x,
                 _value.y,
                 _value.z,
                 _value.w,
             };
-            bd["value"] = valueClass;
+            bd["value"] = valueArray;
             return bd;
         }
 
@@ -95,14 +95,14 @@ namespace CalvoMex
             {
                 // Exactly four elements are expected, in x, y, z, w order, matching
                 // InternalStoreBSON. Any other count is handled as a missing value.
-                var valueClass = bd["value"].AsArray;
-                if (valueClass != null && valueClass.Count == 4)
+                var valueArray = bd["value"].AsArray;
+                if (valueArray != null && valueArray.Count == 4)
                 {
                     var value = Vector4.zero;
-                    value.x = (float)valueClass[0].AsDouble;
-                    value.y = (float)valueClass[1].AsDouble;
-                    value.z = (float)valueClass[2].AsDouble;
-                    value.w = (float)valueClass[3].AsDouble;
+                    value.x = (float)valueArray[0].AsDouble;
+                    value.y = (float)valueArray[1].AsDouble;
+                    value.z = (float)valueArray[2].AsDouble;
+                    value.w = (float)valueArray[3].AsDouble;
                     Value = value;
                 }
                 else if (setMissingToDefault)

@@ -277,12 +277,12 @@ namespace CalvoMex
         /// </summary>
         public virtual void DoRegisterAppendLastStateChange(StateChange stateChange) {
             if(_undoStateChanges.Last != null) {
-                StateChange tmp = _undoStateChanges.Last.Value;
-                if(tmp is StateChangeList sc) {
+                StateChange lastChange = _undoStateChanges.Last.Value;
+                if(lastChange is StateChangeList sc) {
                     sc.Add(stateChange);
                 } else {
                     StateChangeList groupedChanges = new StateChangeList();
-                    groupedChanges.Add(tmp);
+                    groupedChanges.Add(lastChange);
                     groupedChanges.Add(stateChange);
                     _undoStateChanges.RemoveLast();
                     _undoStateChanges.AddLast(groupedChanges);
