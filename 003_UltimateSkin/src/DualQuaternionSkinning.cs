@@ -24,7 +24,7 @@ namespace UltimateSkin
             float yMax = -1e+10f;
             float zMin = 1e+10f;
             float zMax = -1e+10f;
-            DualQuaternion startingDQ = new DualQuaternion();
+            DualQuaternion blendedDQ = new DualQuaternion();
             float scaledX;
             float scaledY;
             float scaledZ;
@@ -49,15 +49,15 @@ namespace UltimateSkin
                     vertexWeightCounter++;
                     // The first bone sets the reference hemisphere that later bones are compared
                     // against, and its weight is always used with its own sign.
-                    startingDQ = boneChangeDQs[bw.boneIndex];
-                    startingDQ.qrot.x = startingDQ.qrot.x * bw.weight;
-                    startingDQ.qrot.y = startingDQ.qrot.y * bw.weight;
-                    startingDQ.qrot.z = startingDQ.qrot.z * bw.weight;
-                    startingDQ.qrot.w = startingDQ.qrot.w * bw.weight;
-                    startingDQ.qtrans.x = startingDQ.qtrans.x * bw.weight;
-                    startingDQ.qtrans.y = startingDQ.qtrans.y * bw.weight;
-                    startingDQ.qtrans.z = startingDQ.qtrans.z * bw.weight;
-                    startingDQ.qtrans.w = startingDQ.qtrans.w * bw.weight;
+                    blendedDQ = boneChangeDQs[bw.boneIndex];
+                    blendedDQ.qrot.x = blendedDQ.qrot.x * bw.weight;
+                    blendedDQ.qrot.y = blendedDQ.qrot.y * bw.weight;
+                    blendedDQ.qrot.z = blendedDQ.qrot.z * bw.weight;
+                    blendedDQ.qrot.w = blendedDQ.qrot.w * bw.weight;
+                    blendedDQ.qtrans.x = blendedDQ.qtrans.x * bw.weight;
+                    blendedDQ.qtrans.y = blendedDQ.qtrans.y * bw.weight;
+                    blendedDQ.qtrans.z = blendedDQ.qtrans.z * bw.weight;
+                    blendedDQ.qtrans.w = blendedDQ.qtrans.w * bw.weight;
                     // This keeps the first bone's unweighted rotation for the hemisphere test. The
                     // test uses only the sign, so the weight does not matter here.
                     Vector4 startDqrot = boneChangeDQs[bw.boneIndex].qrot;
@@ -78,33 +78,33 @@ namespace UltimateSkin
                             weightScale *= -1;
                         }
 
-                        startingDQ.qrot.x += dq.qrot.x * weightScale;
-                        startingDQ.qrot.y += dq.qrot.y * weightScale;
-                        startingDQ.qrot.z += dq.qrot.z * weightScale;
-                        startingDQ.qrot.w += dq.qrot.w * weightScale;
-                        startingDQ.qtrans.x += dq.qtrans.x * weightScale;
-                        startingDQ.qtrans.y += dq.qtrans.y * weightScale;
-                        startingDQ.qtrans.z += dq.qtrans.z * weightScale;
-                        startingDQ.qtrans.w += dq.qtrans.w * weightScale;
+                        blendedDQ.qrot.x += dq.qrot.x * weightScale;
+                        blendedDQ.qrot.y += dq.qrot.y * weightScale;
+                        blendedDQ.qrot.z += dq.qrot.z * weightScale;
+                        blendedDQ.qrot.w += dq.qrot.w * weightScale;
+                        blendedDQ.qtrans.x += dq.qtrans.x * weightScale;
+                        blendedDQ.qtrans.y += dq.qtrans.y * weightScale;
+                        blendedDQ.qtrans.z += dq.qtrans.z * weightScale;
+                        blendedDQ.qtrans.w += dq.qtrans.w * weightScale;
                     }
 
                     // The blended sum is not a unit dual quaternion, so both parts are divided by
                     // the length of the rotation part. If every weight is zero the length is zero,
-                    // normalInverse becomes infinity and the vertex comes out as NaN.
-                    float normalNumber = Mathf.Sqrt(startingDQ.qrot.x * startingDQ.qrot.x + startingDQ.qrot.y * startingDQ.qrot.y + startingDQ.qrot.z * startingDQ.qrot.z + startingDQ.qrot.w * startingDQ.qrot.w);
-                    float normalInverse = 1 / normalNumber;
+                    // inverseRotationLength becomes infinity and the vertex comes out as NaN.
+                    float rotationLength = Mathf.Sqrt(blendedDQ.qrot.x * blendedDQ.qrot.x + blendedDQ.qrot.y * blendedDQ.qrot.y + blendedDQ.qrot.z * blendedDQ.qrot.z + blendedDQ.qrot.w * blendedDQ.qrot.w);
+                    float inverseRotationLength = 1 / rotationLength;
 
-                    startingDQ.qrot.x *= normalInverse;
-                    startingDQ.qrot.y *= normalInverse;
-                    startingDQ.qrot.z *= normalInverse;
-                    startingDQ.qrot.w *= normalInverse;
+                    blendedDQ.qrot.x *= inverseRotationLength;
+                    blendedDQ.qrot.y *= inverseRotationLength;
+                    blendedDQ.qrot.z *= inverseRotationLength;
+                    blendedDQ.qrot.w *= inverseRotationLength;
                     // The translation part is scaled by the same factor as the rotation part, so
                     // the pair keeps its ratio and the translation extracted below stays in
                     // proportion.
-                    startingDQ.qtrans.x *= normalInverse;
-                    startingDQ.qtrans.y *= normalInverse;
-                    startingDQ.qtrans.z *= normalInverse;
-                    startingDQ.qtrans.w *= normalInverse;
+                    blendedDQ.qtrans.x *= inverseRotationLength;
+                    blendedDQ.qtrans.y *= inverseRotationLength;
+                    blendedDQ.qtrans.z *= inverseRotationLength;
+                    blendedDQ.qtrans.w *= inverseRotationLength;
 
                     // The scale is applied before the rotation and translation, so it is taken
                     // about the mesh origin and not about the bone.
@@ -112,16 +112,16 @@ namespace UltimateSkin
                     scaledY = startingVertices[v].y * uniformScale;
                     scaledZ = startingVertices[v].z * uniformScale;
 
-                    rotX2 = startingDQ.qrot.x * 2f;
-                    rotY2 = startingDQ.qrot.y * 2f;
-                    rotZ2 = startingDQ.qrot.z * 2f;
+                    rotX2 = blendedDQ.qrot.x * 2f;
+                    rotY2 = blendedDQ.qrot.y * 2f;
+                    rotZ2 = blendedDQ.qrot.z * 2f;
 
                     // This and the two lines after compute cross(q.xyz, p) + w * p, the first half
                     // of the expansion p + 2 * cross(q.xyz, cross(q.xyz, p) + w * p), which
                     // rotates p by a unit quaternion without building a matrix.
-                    crossX = startingDQ.qrot.y * scaledZ - startingDQ.qrot.z * scaledY + scaledX * startingDQ.qrot.w;
-                    crossY = startingDQ.qrot.z * scaledX - startingDQ.qrot.x * scaledZ + scaledY * startingDQ.qrot.w;
-                    crossZ = startingDQ.qrot.x * scaledY - startingDQ.qrot.y * scaledX + scaledZ * startingDQ.qrot.w;
+                    crossX = blendedDQ.qrot.y * scaledZ - blendedDQ.qrot.z * scaledY + scaledX * blendedDQ.qrot.w;
+                    crossY = blendedDQ.qrot.z * scaledX - blendedDQ.qrot.x * scaledZ + scaledY * blendedDQ.qrot.w;
+                    crossZ = blendedDQ.qrot.x * scaledY - blendedDQ.qrot.y * scaledX + scaledZ * blendedDQ.qrot.w;
 
                     // Finishes the rotation. With q = (0, 0, 0.7071, 0.7071), a 90 degree turn
                     // about z, the point (1, 0, 0) becomes (0, 1, 0).
@@ -132,9 +132,9 @@ namespace UltimateSkin
                     // Translation of a unit dual quaternion is 2 * qtrans * conjugate(qrot),
                     // expanded per component. For example, with qrot = (0, 0, 0, 1) and qtrans =
                     // (0.5, 0, 0, 0) the vertex moves by +1 along x.
-                    dqtx = vertexX + (startingDQ.qtrans.x * startingDQ.qrot.w - startingDQ.qrot.x * startingDQ.qtrans.w + startingDQ.qrot.y * startingDQ.qtrans.z - startingDQ.qrot.z * startingDQ.qtrans.y) * 2f;
-                    dqty = vertexY + (startingDQ.qtrans.y * startingDQ.qrot.w - startingDQ.qrot.y * startingDQ.qtrans.w + startingDQ.qrot.z * startingDQ.qtrans.x - startingDQ.qrot.x * startingDQ.qtrans.z) * 2f;
-                    dqtz = vertexZ + (startingDQ.qtrans.z * startingDQ.qrot.w - startingDQ.qrot.z * startingDQ.qtrans.w + startingDQ.qrot.x * startingDQ.qtrans.y - startingDQ.qrot.y * startingDQ.qtrans.x) * 2f;
+                    dqtx = vertexX + (blendedDQ.qtrans.x * blendedDQ.qrot.w - blendedDQ.qrot.x * blendedDQ.qtrans.w + blendedDQ.qrot.y * blendedDQ.qtrans.z - blendedDQ.qrot.z * blendedDQ.qtrans.y) * 2f;
+                    dqty = vertexY + (blendedDQ.qtrans.y * blendedDQ.qrot.w - blendedDQ.qrot.y * blendedDQ.qtrans.w + blendedDQ.qrot.z * blendedDQ.qtrans.x - blendedDQ.qrot.x * blendedDQ.qtrans.z) * 2f;
+                    dqtz = vertexZ + (blendedDQ.qtrans.z * blendedDQ.qrot.w - blendedDQ.qrot.z * blendedDQ.qtrans.w + blendedDQ.qrot.x * blendedDQ.qtrans.y - blendedDQ.qrot.y * blendedDQ.qtrans.x) * 2f;
 
                     outVertices[v].x = dqtx;
                     outVertices[v].y = dqty;
@@ -201,7 +201,7 @@ namespace UltimateSkin
             float yMax = -1e+10f;
             float zMin = 1e+10f;
             float zMax = -1e+10f;
-            DualQuaternion startingDQ = new DualQuaternion();
+            DualQuaternion blendedDQ = new DualQuaternion();
             float scaledX;
             float scaledY;
             float scaledZ;
@@ -223,15 +223,15 @@ namespace UltimateSkin
                 {
                     BoneWeight1 bw = boneWeights[vertexWeightCounter];
                     vertexWeightCounter++;
-                    startingDQ = boneChangeDQs[bw.boneIndex];
-                    startingDQ.qrot.x = startingDQ.qrot.x * bw.weight;
-                    startingDQ.qrot.y = startingDQ.qrot.y * bw.weight;
-                    startingDQ.qrot.z = startingDQ.qrot.z * bw.weight;
-                    startingDQ.qrot.w = startingDQ.qrot.w * bw.weight;
-                    startingDQ.qtrans.x = startingDQ.qtrans.x * bw.weight;
-                    startingDQ.qtrans.y = startingDQ.qtrans.y * bw.weight;
-                    startingDQ.qtrans.z = startingDQ.qtrans.z * bw.weight;
-                    startingDQ.qtrans.w = startingDQ.qtrans.w * bw.weight;
+                    blendedDQ = boneChangeDQs[bw.boneIndex];
+                    blendedDQ.qrot.x = blendedDQ.qrot.x * bw.weight;
+                    blendedDQ.qrot.y = blendedDQ.qrot.y * bw.weight;
+                    blendedDQ.qrot.z = blendedDQ.qrot.z * bw.weight;
+                    blendedDQ.qrot.w = blendedDQ.qrot.w * bw.weight;
+                    blendedDQ.qtrans.x = blendedDQ.qtrans.x * bw.weight;
+                    blendedDQ.qtrans.y = blendedDQ.qtrans.y * bw.weight;
+                    blendedDQ.qtrans.z = blendedDQ.qtrans.z * bw.weight;
+                    blendedDQ.qtrans.w = blendedDQ.qtrans.w * bw.weight;
                     Vector4 startDqrot = boneChangeDQs[bw.boneIndex].qrot;
 
                     for (int i = 1; i < bonesPerVertex[v]; i++)
@@ -246,47 +246,47 @@ namespace UltimateSkin
                             weightScale *= -1;
                         }
 
-                        startingDQ.qrot.x += dq.qrot.x * weightScale;
-                        startingDQ.qrot.y += dq.qrot.y * weightScale;
-                        startingDQ.qrot.z += dq.qrot.z * weightScale;
-                        startingDQ.qrot.w += dq.qrot.w * weightScale;
-                        startingDQ.qtrans.x += dq.qtrans.x * weightScale;
-                        startingDQ.qtrans.y += dq.qtrans.y * weightScale;
-                        startingDQ.qtrans.z += dq.qtrans.z * weightScale;
-                        startingDQ.qtrans.w += dq.qtrans.w * weightScale;
+                        blendedDQ.qrot.x += dq.qrot.x * weightScale;
+                        blendedDQ.qrot.y += dq.qrot.y * weightScale;
+                        blendedDQ.qrot.z += dq.qrot.z * weightScale;
+                        blendedDQ.qrot.w += dq.qrot.w * weightScale;
+                        blendedDQ.qtrans.x += dq.qtrans.x * weightScale;
+                        blendedDQ.qtrans.y += dq.qtrans.y * weightScale;
+                        blendedDQ.qtrans.z += dq.qtrans.z * weightScale;
+                        blendedDQ.qtrans.w += dq.qtrans.w * weightScale;
                     }
 
-                    float normalNumber = Mathf.Sqrt(startingDQ.qrot.x * startingDQ.qrot.x + startingDQ.qrot.y * startingDQ.qrot.y + startingDQ.qrot.z * startingDQ.qrot.z + startingDQ.qrot.w * startingDQ.qrot.w);
-                    float normalInverse = 1 / normalNumber;
+                    float rotationLength = Mathf.Sqrt(blendedDQ.qrot.x * blendedDQ.qrot.x + blendedDQ.qrot.y * blendedDQ.qrot.y + blendedDQ.qrot.z * blendedDQ.qrot.z + blendedDQ.qrot.w * blendedDQ.qrot.w);
+                    float inverseRotationLength = 1 / rotationLength;
 
-                    startingDQ.qrot.x *= normalInverse;
-                    startingDQ.qrot.y *= normalInverse;
-                    startingDQ.qrot.z *= normalInverse;
-                    startingDQ.qrot.w *= normalInverse;
-                    startingDQ.qtrans.x *= normalInverse;
-                    startingDQ.qtrans.y *= normalInverse;
-                    startingDQ.qtrans.z *= normalInverse;
-                    startingDQ.qtrans.w *= normalInverse;
+                    blendedDQ.qrot.x *= inverseRotationLength;
+                    blendedDQ.qrot.y *= inverseRotationLength;
+                    blendedDQ.qrot.z *= inverseRotationLength;
+                    blendedDQ.qrot.w *= inverseRotationLength;
+                    blendedDQ.qtrans.x *= inverseRotationLength;
+                    blendedDQ.qtrans.y *= inverseRotationLength;
+                    blendedDQ.qtrans.z *= inverseRotationLength;
+                    blendedDQ.qtrans.w *= inverseRotationLength;
 
                     scaledX = startingVertices[v].x * uniformScale;
                     scaledY = startingVertices[v].y * uniformScale;
                     scaledZ = startingVertices[v].z * uniformScale;
 
-                    rotX2 = startingDQ.qrot.x * 2f;
-                    rotY2 = startingDQ.qrot.y * 2f;
-                    rotZ2 = startingDQ.qrot.z * 2f;
+                    rotX2 = blendedDQ.qrot.x * 2f;
+                    rotY2 = blendedDQ.qrot.y * 2f;
+                    rotZ2 = blendedDQ.qrot.z * 2f;
 
-                    crossX = startingDQ.qrot.y * scaledZ - startingDQ.qrot.z * scaledY + scaledX * startingDQ.qrot.w;
-                    crossY = startingDQ.qrot.z * scaledX - startingDQ.qrot.x * scaledZ + scaledY * startingDQ.qrot.w;
-                    crossZ = startingDQ.qrot.x * scaledY - startingDQ.qrot.y * scaledX + scaledZ * startingDQ.qrot.w;
+                    crossX = blendedDQ.qrot.y * scaledZ - blendedDQ.qrot.z * scaledY + scaledX * blendedDQ.qrot.w;
+                    crossY = blendedDQ.qrot.z * scaledX - blendedDQ.qrot.x * scaledZ + scaledY * blendedDQ.qrot.w;
+                    crossZ = blendedDQ.qrot.x * scaledY - blendedDQ.qrot.y * scaledX + scaledZ * blendedDQ.qrot.w;
 
                     float vertexX = scaledX + rotY2 * crossZ - rotZ2 * crossY;
                     vertexY = scaledY + rotZ2 * crossX - rotX2 * crossZ;
                     vertexZ = scaledZ + rotX2 * crossY - rotY2 * crossX;
 
-                    dqtx = vertexX + (startingDQ.qtrans.x * startingDQ.qrot.w - startingDQ.qrot.x * startingDQ.qtrans.w + startingDQ.qrot.y * startingDQ.qtrans.z - startingDQ.qrot.z * startingDQ.qtrans.y) * 2f;
-                    dqty = vertexY + (startingDQ.qtrans.y * startingDQ.qrot.w - startingDQ.qrot.y * startingDQ.qtrans.w + startingDQ.qrot.z * startingDQ.qtrans.x - startingDQ.qrot.x * startingDQ.qtrans.z) * 2f;
-                    dqtz = vertexZ + (startingDQ.qtrans.z * startingDQ.qrot.w - startingDQ.qrot.z * startingDQ.qtrans.w + startingDQ.qrot.x * startingDQ.qtrans.y - startingDQ.qrot.y * startingDQ.qtrans.x) * 2f;
+                    dqtx = vertexX + (blendedDQ.qtrans.x * blendedDQ.qrot.w - blendedDQ.qrot.x * blendedDQ.qtrans.w + blendedDQ.qrot.y * blendedDQ.qtrans.z - blendedDQ.qrot.z * blendedDQ.qtrans.y) * 2f;
+                    dqty = vertexY + (blendedDQ.qtrans.y * blendedDQ.qrot.w - blendedDQ.qrot.y * blendedDQ.qtrans.w + blendedDQ.qrot.z * blendedDQ.qtrans.x - blendedDQ.qrot.x * blendedDQ.qtrans.z) * 2f;
+                    dqtz = vertexZ + (blendedDQ.qtrans.z * blendedDQ.qrot.w - blendedDQ.qrot.z * blendedDQ.qtrans.w + blendedDQ.qrot.x * blendedDQ.qtrans.y - blendedDQ.qrot.y * blendedDQ.qtrans.x) * 2f;
 
                     outVertices[v].x = dqtx;
                     outVertices[v].y = dqty;
@@ -319,10 +319,10 @@ namespace UltimateSkin
 
                     // The normalized rotation part is copied into a Unity Quaternion so the
                     // built-in quaternion-times-vector rotation can be used on the normal.
-                    dqSkinquat.x = startingDQ.qrot.x;
-                    dqSkinquat.y = startingDQ.qrot.y;
-                    dqSkinquat.z = startingDQ.qrot.z;
-                    dqSkinquat.w = startingDQ.qrot.w;
+                    dqSkinquat.x = blendedDQ.qrot.x;
+                    dqSkinquat.y = blendedDQ.qrot.y;
+                    dqSkinquat.z = blendedDQ.qrot.z;
+                    dqSkinquat.w = blendedDQ.qrot.w;
 
                     outNormals[v] = dqSkinquat * startingNormals[v];
                 }
@@ -358,7 +358,7 @@ namespace UltimateSkin
             float yMax = -1e+10f;
             float zMin = 1e+10f;
             float zMax = -1e+10f;
-            DualQuaternion startingDQ = new DualQuaternion();
+            DualQuaternion blendedDQ = new DualQuaternion();
             float scaledX;
             float scaledY;
             float scaledZ;
@@ -380,15 +380,15 @@ namespace UltimateSkin
                 {
                     BoneWeight1 bw = boneWeights[vertexWeightCounter];
                     vertexWeightCounter++;
-                    startingDQ = boneChangeDQs[bw.boneIndex];
-                    startingDQ.qrot.x = startingDQ.qrot.x * bw.weight;
-                    startingDQ.qrot.y = startingDQ.qrot.y * bw.weight;
-                    startingDQ.qrot.z = startingDQ.qrot.z * bw.weight;
-                    startingDQ.qrot.w = startingDQ.qrot.w * bw.weight;
-                    startingDQ.qtrans.x = startingDQ.qtrans.x * bw.weight;
-                    startingDQ.qtrans.y = startingDQ.qtrans.y * bw.weight;
-                    startingDQ.qtrans.z = startingDQ.qtrans.z * bw.weight;
-                    startingDQ.qtrans.w = startingDQ.qtrans.w * bw.weight;
+                    blendedDQ = boneChangeDQs[bw.boneIndex];
+                    blendedDQ.qrot.x = blendedDQ.qrot.x * bw.weight;
+                    blendedDQ.qrot.y = blendedDQ.qrot.y * bw.weight;
+                    blendedDQ.qrot.z = blendedDQ.qrot.z * bw.weight;
+                    blendedDQ.qrot.w = blendedDQ.qrot.w * bw.weight;
+                    blendedDQ.qtrans.x = blendedDQ.qtrans.x * bw.weight;
+                    blendedDQ.qtrans.y = blendedDQ.qtrans.y * bw.weight;
+                    blendedDQ.qtrans.z = blendedDQ.qtrans.z * bw.weight;
+                    blendedDQ.qtrans.w = blendedDQ.qtrans.w * bw.weight;
                     Vector4 startDqrot = boneChangeDQs[bw.boneIndex].qrot;
 
                     for (int i = 1; i < bonesPerVertex[v]; i++)
@@ -403,47 +403,47 @@ namespace UltimateSkin
                             weightScale *= -1;
                         }
 
-                        startingDQ.qrot.x += dq.qrot.x * weightScale;
-                        startingDQ.qrot.y += dq.qrot.y * weightScale;
-                        startingDQ.qrot.z += dq.qrot.z * weightScale;
-                        startingDQ.qrot.w += dq.qrot.w * weightScale;
-                        startingDQ.qtrans.x += dq.qtrans.x * weightScale;
-                        startingDQ.qtrans.y += dq.qtrans.y * weightScale;
-                        startingDQ.qtrans.z += dq.qtrans.z * weightScale;
-                        startingDQ.qtrans.w += dq.qtrans.w * weightScale;
+                        blendedDQ.qrot.x += dq.qrot.x * weightScale;
+                        blendedDQ.qrot.y += dq.qrot.y * weightScale;
+                        blendedDQ.qrot.z += dq.qrot.z * weightScale;
+                        blendedDQ.qrot.w += dq.qrot.w * weightScale;
+                        blendedDQ.qtrans.x += dq.qtrans.x * weightScale;
+                        blendedDQ.qtrans.y += dq.qtrans.y * weightScale;
+                        blendedDQ.qtrans.z += dq.qtrans.z * weightScale;
+                        blendedDQ.qtrans.w += dq.qtrans.w * weightScale;
                     }
 
-                    float normalNumber = Mathf.Sqrt(startingDQ.qrot.x * startingDQ.qrot.x + startingDQ.qrot.y * startingDQ.qrot.y + startingDQ.qrot.z * startingDQ.qrot.z + startingDQ.qrot.w * startingDQ.qrot.w);
-                    float normalInverse = 1 / normalNumber;
+                    float rotationLength = Mathf.Sqrt(blendedDQ.qrot.x * blendedDQ.qrot.x + blendedDQ.qrot.y * blendedDQ.qrot.y + blendedDQ.qrot.z * blendedDQ.qrot.z + blendedDQ.qrot.w * blendedDQ.qrot.w);
+                    float inverseRotationLength = 1 / rotationLength;
 
-                    startingDQ.qrot.x *= normalInverse;
-                    startingDQ.qrot.y *= normalInverse;
-                    startingDQ.qrot.z *= normalInverse;
-                    startingDQ.qrot.w *= normalInverse;
-                    startingDQ.qtrans.x *= normalInverse;
-                    startingDQ.qtrans.y *= normalInverse;
-                    startingDQ.qtrans.z *= normalInverse;
-                    startingDQ.qtrans.w *= normalInverse;
+                    blendedDQ.qrot.x *= inverseRotationLength;
+                    blendedDQ.qrot.y *= inverseRotationLength;
+                    blendedDQ.qrot.z *= inverseRotationLength;
+                    blendedDQ.qrot.w *= inverseRotationLength;
+                    blendedDQ.qtrans.x *= inverseRotationLength;
+                    blendedDQ.qtrans.y *= inverseRotationLength;
+                    blendedDQ.qtrans.z *= inverseRotationLength;
+                    blendedDQ.qtrans.w *= inverseRotationLength;
 
                     scaledX = startingVertices[v].x * uniformScale;
                     scaledY = startingVertices[v].y * uniformScale;
                     scaledZ = startingVertices[v].z * uniformScale;
 
-                    rotX2 = startingDQ.qrot.x * 2f;
-                    rotY2 = startingDQ.qrot.y * 2f;
-                    rotZ2 = startingDQ.qrot.z * 2f;
+                    rotX2 = blendedDQ.qrot.x * 2f;
+                    rotY2 = blendedDQ.qrot.y * 2f;
+                    rotZ2 = blendedDQ.qrot.z * 2f;
 
-                    crossX = startingDQ.qrot.y * scaledZ - startingDQ.qrot.z * scaledY + scaledX * startingDQ.qrot.w;
-                    crossY = startingDQ.qrot.z * scaledX - startingDQ.qrot.x * scaledZ + scaledY * startingDQ.qrot.w;
-                    crossZ = startingDQ.qrot.x * scaledY - startingDQ.qrot.y * scaledX + scaledZ * startingDQ.qrot.w;
+                    crossX = blendedDQ.qrot.y * scaledZ - blendedDQ.qrot.z * scaledY + scaledX * blendedDQ.qrot.w;
+                    crossY = blendedDQ.qrot.z * scaledX - blendedDQ.qrot.x * scaledZ + scaledY * blendedDQ.qrot.w;
+                    crossZ = blendedDQ.qrot.x * scaledY - blendedDQ.qrot.y * scaledX + scaledZ * blendedDQ.qrot.w;
 
                     float vertexX = scaledX + rotY2 * crossZ - rotZ2 * crossY;
                     vertexY = scaledY + rotZ2 * crossX - rotX2 * crossZ;
                     vertexZ = scaledZ + rotX2 * crossY - rotY2 * crossX;
 
-                    dqtx = vertexX + (startingDQ.qtrans.x * startingDQ.qrot.w - startingDQ.qrot.x * startingDQ.qtrans.w + startingDQ.qrot.y * startingDQ.qtrans.z - startingDQ.qrot.z * startingDQ.qtrans.y) * 2f;
-                    dqty = vertexY + (startingDQ.qtrans.y * startingDQ.qrot.w - startingDQ.qrot.y * startingDQ.qtrans.w + startingDQ.qrot.z * startingDQ.qtrans.x - startingDQ.qrot.x * startingDQ.qtrans.z) * 2f;
-                    dqtz = vertexZ + (startingDQ.qtrans.z * startingDQ.qrot.w - startingDQ.qrot.z * startingDQ.qtrans.w + startingDQ.qrot.x * startingDQ.qtrans.y - startingDQ.qrot.y * startingDQ.qtrans.x) * 2f;
+                    dqtx = vertexX + (blendedDQ.qtrans.x * blendedDQ.qrot.w - blendedDQ.qrot.x * blendedDQ.qtrans.w + blendedDQ.qrot.y * blendedDQ.qtrans.z - blendedDQ.qrot.z * blendedDQ.qtrans.y) * 2f;
+                    dqty = vertexY + (blendedDQ.qtrans.y * blendedDQ.qrot.w - blendedDQ.qrot.y * blendedDQ.qtrans.w + blendedDQ.qrot.z * blendedDQ.qtrans.x - blendedDQ.qrot.x * blendedDQ.qtrans.z) * 2f;
+                    dqtz = vertexZ + (blendedDQ.qtrans.z * blendedDQ.qrot.w - blendedDQ.qrot.z * blendedDQ.qtrans.w + blendedDQ.qrot.x * blendedDQ.qtrans.y - blendedDQ.qrot.y * blendedDQ.qtrans.x) * 2f;
 
                     outVertices[v].x = dqtx;
                     outVertices[v].y = dqty;
@@ -474,10 +474,10 @@ namespace UltimateSkin
                         zMax = dqtz;
                     }
 
-                    dqSkinquat.x = startingDQ.qrot.x;
-                    dqSkinquat.y = startingDQ.qrot.y;
-                    dqSkinquat.z = startingDQ.qrot.z;
-                    dqSkinquat.w = startingDQ.qrot.w;
+                    dqSkinquat.x = blendedDQ.qrot.x;
+                    dqSkinquat.y = blendedDQ.qrot.y;
+                    dqSkinquat.z = blendedDQ.qrot.z;
+                    dqSkinquat.w = blendedDQ.qrot.w;
 
                     outNormals[v] = dqSkinquat * startingNormals[v];
                     // Only the xyz direction is rotated. The cast drops w, so the next line

@@ -61,7 +61,7 @@ namespace UltimateSkin
             }
 
             // bounds (helps preserve culling).
-            Vector3 boundsCenter, boundsExtents;
+            Vector3 boundsCenter, boundsSize;
             // The box spans the min and max corners. For example, x from -1 to 3 gives a centre of
             // 1 and a width of 4.
             boundsCenter.x = (minX + maxX) * 0.5f;
@@ -69,10 +69,10 @@ namespace UltimateSkin
             boundsCenter.z = (minZ + maxZ) * 0.5f;
             // This is the full width (max - min), not half of it, and it is passed as the Bounds
             // size argument, which expects the full width.
-            boundsExtents.x = (maxX - minX);
-            boundsExtents.y = (maxY - minY);
-            boundsExtents.z = (maxZ - minZ);
-            outBounds = new Bounds(boundsCenter, boundsExtents);
+            boundsSize.x = (maxX - minX);
+            boundsSize.y = (maxY - minY);
+            boundsSize.z = (maxZ - minZ);
+            outBounds = new Bounds(boundsCenter, boundsSize);
         }
 
         // position, normal - delta
@@ -135,14 +135,14 @@ namespace UltimateSkin
             }
 
             // bounds (helps preserve culling).
-            Vector3 boundsCenter, boundsExtents;
+            Vector3 boundsCenter, boundsSize;
             boundsCenter.x = (minX + maxX) * 0.5f;
             boundsCenter.y = (minY + maxY) * 0.5f;
             boundsCenter.z = (minZ + maxZ) * 0.5f;
-            boundsExtents.x = (maxX - minX);
-            boundsExtents.y = (maxY - minY);
-            boundsExtents.z = (maxZ - minZ);
-            outBounds = new Bounds(boundsCenter, boundsExtents);
+            boundsSize.x = (maxX - minX);
+            boundsSize.y = (maxY - minY);
+            boundsSize.z = (maxZ - minZ);
+            outBounds = new Bounds(boundsCenter, boundsSize);
         }
 
         // position, normal, tangent - delta
@@ -217,14 +217,14 @@ namespace UltimateSkin
             }
 
             // bounds (helps preserve culling).
-            Vector3 boundsCenter, boundsExtents;
+            Vector3 boundsCenter, boundsSize;
             boundsCenter.x = (minX + maxX) * 0.5f;
             boundsCenter.y = (minY + maxY) * 0.5f;
             boundsCenter.z = (minZ + maxZ) * 0.5f;
-            boundsExtents.x = (maxX - minX);
-            boundsExtents.y = (maxY - minY);
-            boundsExtents.z = (maxZ - minZ);
-            outBounds = new Bounds(boundsCenter, boundsExtents);
+            boundsSize.x = (maxX - minX);
+            boundsSize.y = (maxY - minY);
+            boundsSize.z = (maxZ - minZ);
+            outBounds = new Bounds(boundsCenter, boundsSize);
         }
 
         /// <summary>
@@ -341,12 +341,12 @@ namespace UltimateSkin
             }
 
             // bounds (helps preserve culling).
-            Vector3 boundsCenter, boundsExtents;
+            Vector3 boundsCenter, boundsSize;
             // The box is built from the min and max corners, as in the other variants. An empty
             // mesh yields a negative size here as well.
             boundsCenter.x = (minX + maxX) * 0.5f; boundsCenter.y = (minY + maxY) * 0.5f; boundsCenter.z = (minZ + maxZ) * 0.5f;
-            boundsExtents.x = (maxX - minX); boundsExtents.y = (maxY - minY); boundsExtents.z = (maxZ - minZ);
-            outBounds = new Bounds(boundsCenter, boundsExtents);
+            boundsSize.x = (maxX - minX); boundsSize.y = (maxY - minY); boundsSize.z = (maxZ - minZ);
+            outBounds = new Bounds(boundsCenter, boundsSize);
         }
     }
 }

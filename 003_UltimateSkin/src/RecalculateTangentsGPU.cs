@@ -17,7 +17,7 @@ namespace UltimateSkin
       /// One thread group covers 256 faces; this must match the thread count the face kernels
       /// declare.
       /// </summary>
-      protected const int triangleGroupSize = 256;
+      protected const int surfaceGroupSize = 256;
       /// <summary>
       /// One thread group covers 256 vertices; this must match the thread count the vertex kernels
       /// declare.
@@ -146,9 +146,9 @@ namespace UltimateSkin
             // Any remainder of fewer than 4 indices is dropped.
             var quadCount = quads.Length / 4;
             
-            numQuadThreadGroups = quadCount / triangleGroupSize;
+            numQuadThreadGroups = quadCount / surfaceGroupSize;
 
-            if ((quadCount % triangleGroupSize) != 0)
+            if ((quadCount % surfaceGroupSize) != 0)
             {
                numQuadThreadGroups++;
             } 
@@ -157,9 +157,9 @@ namespace UltimateSkin
          {
             var triangleCount = tris.Length / 3;
             
-            numTriangleThreadGroups = triangleCount / triangleGroupSize;
+            numTriangleThreadGroups = triangleCount / surfaceGroupSize;
 
-            if ((triangleCount % triangleGroupSize) != 0)
+            if ((triangleCount % surfaceGroupSize) != 0)
             {
                numTriangleThreadGroups++;
             } 
