@@ -146,12 +146,9 @@ namespace CalvoMex
 
 		protected override void InternalSetMin(float value)
 		{
-			// This repeats the rounding and wrapping of GetCheckValue. It sets no minimum against
-			// the current Max.
-			float val = (float)Math.Round(value, _precision, MidpointRounding.AwayFromZero);
-			if (val > 180f || val < -180f) val %= 360f;
-			while(val > 180f) val -= 360f;
-			while(val < -180f) val += 360f;
+			// Rounded and wrapped by GetCheckValue, like the value. It sets no minimum against the
+			// current Max.
+			float val = GetCheckValue(value);
 
 			if(_min != val)
 			{
@@ -171,10 +168,7 @@ namespace CalvoMex
 
 		protected override void InternalSetMax(float value)
 		{
-			float val = (float)Math.Round(value, _precision, MidpointRounding.AwayFromZero);
-			if (val > 180f || val < -180f) val %= 360f;
-			while(val > 180f) val -= 360f;
-			while(val < -180f) val += 360f;
+			float val = GetCheckValue(value);
 
 			if(_max != val)
 			{
