@@ -132,14 +132,7 @@ namespace UnityEngine
 
 		public void SetData(Array data)
 		{
-			if (data == null)
-			{
-				throw new ArgumentNullException(nameof(data));
-			}
-			if (released)
-			{
-				throw new InvalidOperationException("the buffer is released");
-			}
+			CheckWritable(data);
 			if ((long)data.Length * Marshal.SizeOf(data.GetType().GetElementType()) > (long)count * stride)
 			{
 				throw new ArgumentException("the data is larger than the buffer");
@@ -149,6 +142,18 @@ namespace UnityEngine
 
 		public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
 		{
+			CheckWritable(data);
+			if (managedBufferStartIndex < 0 || computeBufferStartIndex < 0 || count < 0
+				|| managedBufferStartIndex + count > data.Length || computeBufferStartIndex + count > this.count)
+			{
+				throw new ArgumentOutOfRangeException(nameof(count), "the range is outside the data or the buffer");
+			}
+			this.data ??= Array.CreateInstance(data.GetType().GetElementType(), this.count);
+			Array.Copy(data, managedBufferStartIndex, this.data, computeBufferStartIndex, count);
+		}
+
+		void CheckWritable(Array data)
+		{
 			if (data == null)
 			{
 				throw new ArgumentNullException(nameof(data));
@@ -157,13 +162,6 @@ namespace UnityEngine
 			{
 				throw new InvalidOperationException("the buffer is released");
 			}
-			if (managedBufferStartIndex < 0 || computeBufferStartIndex < 0 || count < 0
-				|| managedBufferStartIndex + count > data.Length || computeBufferStartIndex + count > this.count)
-			{
-				throw new ArgumentOutOfRangeException(nameof(count), "the range is outside the data or the buffer");
-			}
-			this.data ??= Array.CreateInstance(data.GetType().GetElementType(), this.count);
-			Array.Copy(data, managedBufferStartIndex, this.data, computeBufferStartIndex, count);
 		}
 
 		public void Release()
